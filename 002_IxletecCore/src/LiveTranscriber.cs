@@ -314,7 +314,7 @@ public sealed class LiveTranscriber
     public void ResumeUnfinishedWork()
     {
         var ids = _database.UnfinishedJobs().Where(j => j.Kind == JobKind.Transcription)
-            .Select(j => j.RecordId).OfType<string>().ToHashSet();
+            .Select(j => j.Payload).OfType<string>().ToHashSet();
         if (ids.Count == 0) return;
         lock (_gate)
         {
@@ -525,10 +525,10 @@ public sealed class LiveTranscriber
             StartMs = (int)(words[0].Start * 1000),
             EndMs = (int)(words[^1].End * 1000),
             RawText = text,
-            State = local ? TurnState.Final : TurnState.Raw,
-            Attribution = local ? AttributionSource.LocalUser : AttributionSource.Pending
+            State = local ? TurnState.Final : TurnState.Provisional,
+            Attribution = local ? AttributionSource.LocalMicrophone : AttributionSource.Unknown
         };
-        _database.Upsert(turn);
+        _database.Upsert([turn]);
         int behind;
         // How far behind the meeting is gets measured at emission time, so it includes the decode
         // just finished.

@@ -113,7 +113,7 @@ public sealed class MeetingAssistant
     public bool Asking { get; private set; }
 
     /// <summary>Whether a question can be asked at all: a usable text model has to be chosen.</summary>
-    public bool CanAsk => _settings.SummaryBackend == SummaryBackend.Local && _settings.TextEndpoint.Problem is null;
+    public bool CanAsk => _settings.SummaryBackend == SummaryBackend.Endpoint && _settings.TextEndpoint.Problem is null;
 
     public void Clear()
     {
@@ -239,9 +239,9 @@ public sealed class MeetingAssistant
         var pieces = TranscriptChunker.Split(full, limit);
         if (pieces.Count == 1)
         {
-            var answer = MeetingQuestionPrompt.Answer(question, transcript.Title, full, stitched: false,
-                summary: summary, date: transcript.StartedAt, duration: transcript.Duration,
-                people: transcript.Participants, history: history);
+            var answer = MeetingQuestionPrompt.Answer(question, transcript.Title, full, excerpts: false,
+                summary: summary, startedAt: transcript.StartedAt, duration: transcript.Duration,
+                participants: transcript.Participants, history: history);
             return await client.CompleteAsync(answer, ct).ConfigureAwait(false);
         }
 
@@ -270,8 +270,8 @@ public sealed class MeetingAssistant
         var pool = pooled[..Math.Min(limit, pooled.Length)];
         var prompt = MeetingQuestionPrompt.Answer(question, transcript.Title,
             pool.Length == 0 ? "(nothing in the meeting matched the question)" : pool,
-            stitched: true, summary: summary, date: transcript.StartedAt, duration: transcript.Duration,
-            people: transcript.Participants, history: history);
+            excerpts: true, summary: summary, startedAt: transcript.StartedAt, duration: transcript.Duration,
+            participants: transcript.Participants, history: history);
         return await client.CompleteAsync(prompt, ct).ConfigureAwait(false);
     }
 }

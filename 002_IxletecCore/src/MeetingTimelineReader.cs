@@ -129,11 +129,11 @@ public sealed class MeetingTimelineReader(MeetingDatabase database)
         // are still shown.
         var segments = turns.Select((t, i) => (turn: t, text: DisplayText(turns, i)))
             .Select(p => new AttributedSegment(
-                startS: p.turn.StartMs / 1000.0,
-                endS: p.turn.EndMs / 1000.0,
+                start: p.turn.StartMs / 1000.0,
+                end: p.turn.EndMs / 1000.0,
                 text: vocabulary?.Apply(p.text) ?? p.text,
                 speaker: DisplayName(p.turn.SpeakerId, labels, localUserName, language, mode),
-                attribution: p.turn.Attribution))
+                source: p.turn.Attribution))
             .ToList();
         // Who spoke, in order of first speaking.
         var speakers = new List<string>();

@@ -7,7 +7,7 @@ public static class SettingsEnums
     /// </summary>
     public static string DisplayName(this SummaryBackend b) => b switch
     {
-        SummaryBackend.SummaryEndpoint => "An endpoint you configure",
+        SummaryBackend.Endpoint => "An endpoint you configure",
         _ => "No summary — transcript only",
     };
 
@@ -17,13 +17,13 @@ public static class SettingsEnums
     /// </summary>
     public static string Raw(this PolishBackendKind k) => k switch
     {
-        PolishBackendKind.PolishEndpoint => "endpoint",
+        PolishBackendKind.Endpoint => "endpoint",
         _ => "rules",
     };
 
     public static string DisplayName(this PolishBackendKind k) => k switch
     {
-        PolishBackendKind.PolishEndpoint => "Language model — rewrites and formats",
+        PolishBackendKind.Endpoint => "Language model — rewrites and formats",
         _ => "Whisper only — no polishing",
     };
 

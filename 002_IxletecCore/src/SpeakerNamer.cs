@@ -17,7 +17,7 @@ public static class SpeakerNamer
         var speakers = transcript.Segments.Select(s => s.Speaker).ToHashSet();
         var numbered = speakers.Where(SpeakerNaming.IsNumbered).ToHashSet();
         // Nothing to name, or summaries are not cloud-backed: the transcript comes back unchanged.
-        if (numbered.Count == 0 || settings.SummaryBackend != SummaryBackend.Cloud) return transcript;
+        if (numbered.Count == 0 || settings.SummaryBackend != SummaryBackend.Endpoint) return transcript;
 
         // A pass is sent the transcript, so it obeys the text endpoint's
         // approval rather than running unapproved because it is "only" a pass.

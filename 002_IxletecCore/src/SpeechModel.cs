@@ -433,21 +433,6 @@ public sealed record LocalLLM
     public double? MemoryGB { get; init; }
 }
 public enum HotkeyTrigger { RightControl, RightAlt, CtrlWin, ScrollLock }
-public enum CloudApiFormat
-{
-    /// <summary>
-    /// Groq, OpenAI, and anything else that takes messages, model and
-    /// max_tokens as top level JSON fields and sends text back from
-    /// choices[0].message.content.
-    /// </summary>
-    OpenAICompatible,
-
-    /// <summary>
-    /// Anthropic's Messages API: same idea, different field names and a
-    /// content array instead of a string.
-    /// </summary>
-    Anthropic,
-}
 public enum AttributionSource
 {
     /// <summary>Mic channel</summary>

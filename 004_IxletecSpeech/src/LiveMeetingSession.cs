@@ -62,7 +62,7 @@ public sealed partial class LiveMeetingSession : IDisposable
     private readonly Task _ingestion;
     public LiveMeetingSession(string directory, string meetingId, string title, DateTimeOffset startedAt, string localUserName,
         ISegmentTranscriber speech, TranscriptionLanguage language, IMeetingTextModel? textModel = null,
-        MeetingMode mode = MeetingMode.Both, MeetingConfiguration? config = null, string? localTranscriptionPath = null,
+        MeetingMode mode = MeetingMode.Online, MeetingConfiguration? config = null, string? localTranscriptionPath = null,
         MicrophoneTimeline? microphone = null, Vocabulary? vocabulary = null)
     {
         _config = config ?? MeetingConfiguration.Default;
@@ -92,15 +92,15 @@ public sealed partial class LiveMeetingSession : IDisposable
             _ => new VoiceActivityDetector(_config),
             mode, microphone,
             onPreview: Apply,
-            onCommitted: _ => Refresh(),
-            guard: new MeetingLanguageGuard(language),
-            defectAttenuation: static samples =>
+            onTurn: _ => Refresh(),
+            language: new MeetingLanguageGuard(language),
+            microphoneCleanup: static samples =>
                 Dereverberation.Wpe(samples));
 
         // Pyannote draws the speaker turns over the acoustic rule; the microphone
         // alone keeps a two-speaker result.
         var pyannote = new PyannoteWindowDiarizer(
-            new AcousticWindowDiarizer(), twoSpeakers: MeetingModes.DiarizedTrack(mode) == AudioTrack.Local);
+            new AcousticWindowDiarizer(), twoSpeakers: MeetingModes.DiarizedTrack(mode) == AudioTrack.Microphone);
         _diarizer = new LiveDiarizer(Database, new SlidingDiarization(pyannote, _config),
             windows, mode, onRevision: _ => Refresh());
 
@@ -303,7 +303,7 @@ public sealed partial class LiveMeetingSession : IDisposable
         UpdateUnderstanding(finishing: true);
         lock (_gate) stateTask = _stateTask;
         await Settle(stateTask, 60, "the last tidying pass").ConfigureAwait(false);
-        Database.SetStatus(MeetingStatus.Completed, DateTimeOffset.Now);
+        Database.SetStatus(MeetingStatus.Complete, DateTimeOffset.Now);
         Refresh();
     }
 
@@ -327,7 +327,7 @@ public sealed partial class LiveMeetingSession : IDisposable
         await _ingestion.ConfigureAwait(false);
         await _transcriber.FinishAsync().ConfigureAwait(false);
         await _diarizer.DiarizeWholeAsync(availableMs).ConfigureAwait(false);
-        Database.SetStatus(MeetingStatus.Completed, DateTimeOffset.Now);
+        Database.SetStatus(MeetingStatus.Complete, DateTimeOffset.Now);
         Refresh();
     }
 

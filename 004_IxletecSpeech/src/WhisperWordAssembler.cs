@@ -68,12 +68,7 @@ public static class WhisperWordAssembler
             else
             {
                 // Start is kept from the word's first token; only End moves forward.
-                var last = words[^1];
-                last.Text += text;
-                last.End = end;
-                // TimedWord may be a value type, so the edited copy is written back; without this
-                // store the appended text and new End could be lost.
-                words[^1] = last;
+                words[^1] = words[^1] with { Text = words[^1].Text + text, End = end };
             }
         }
 

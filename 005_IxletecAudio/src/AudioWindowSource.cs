@@ -69,7 +69,7 @@ public sealed class MeetingAudioWindows : IAudioWindowProvider
      {
           _sources = new Dictionary<AudioTrack, AudioWindowSource> {[AudioTrack.Microphone] = microphone};
           // Without a system source, asking for that track throws rather than returning silence.
-          if (system is not null) _sources[AudioTrack.System] = system;
+          if (system is not null) _sources[AudioTrack.SystemAudio] = system;
      }
 
      public float[] Samples(int fromMs, int toMs, AudioTrack source)
