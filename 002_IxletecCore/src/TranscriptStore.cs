@@ -190,9 +190,9 @@ public sealed class TranscriptStore
     {
         // Each delete is attempted on its own, so a failure on the .json still lets the .md be
         // removed.
-        try { File.Delete(stored.JsonPath); }
+        try { RecycleBin.Sender(stored.JsonPath); }
         catch (IOException) { }
-        try { File.Delete(stored.MarkdownPath); }
+        try { RecycleBin.Sender(stored.MarkdownPath); }
         catch (IOException) { }
         Reload();
     }

@@ -174,17 +174,17 @@ public sealed class DictationController : Observable
     {
         switch (action)
         {
-            case PushToTalkGesture.Action.Begin:
+            case PushToTalkGesture.Action.Start:
                 BeginRecording();
                 // Nothing happened: the Ready state guard discarded it.
                 if (State is not DictationState.Recording) _gesture.Reset();
                 break;
 
-            case PushToTalkGesture.Action.End:
+            case PushToTalkGesture.Action.Finish:
                 EndRecording();
                 break;
 
-            case PushToTalkGesture.Action.HandsFree:
+            case PushToTalkGesture.Action.Lock:
                 // A double tap that arrives after the first recording failed or ended has nothing
                 // to switch to hands-free, so it only clears the gesture.
                 if (State is not DictationState.Recording) { _gesture.Reset(); break; }
@@ -713,7 +713,7 @@ public sealed class DictationController : Observable
                 LastDetectedLanguage = spoken;
 
             Log.File($"dictation language: {TranscriptionLanguages.Raw(spoken)} "
-                   + $"(reported {(result.Language is { } reported ? TranscriptionLanguages.Raw(reported) : null) ?? "nothing"}, setting "
+                   + $"(reported {result.Language ?? "nothing"}, setting "
                    + $"{TranscriptionLanguages.Raw(_settings.Language)})");
 
             var record = new DictationRecord
@@ -876,8 +876,7 @@ public sealed class DictationController : Observable
             var segments = text.Length > 0
                 ? new List<TranscriptSegment>
                   {
-                      new(Start: 0, End: spanSeconds, Text: text,
-                          Track: AudioTrack.Microphone, Confidence: 0f),
+                      new() { Start = 0, End = spanSeconds, Text = text, Track = AudioTrack.Microphone },
                   }
                   : new List<TranscriptSegment>();
 

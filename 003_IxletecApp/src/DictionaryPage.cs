@@ -1,8 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Ixletec.Core;
-using Ixletec.Core.Vocabulary;
-using Ixletec.Meet;
+using static Ixletec.Core.Vocabulary;
 using Ixletec.Windows;
 
 namespace Ixletec.App;

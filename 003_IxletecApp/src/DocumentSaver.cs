@@ -2,10 +2,10 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 using Ixletec.Core;
 
 namespace Ixletec.App;
@@ -133,13 +133,13 @@ public static class DocumentSaver
             _fontsReady = true;
         }
 
-        var pdf = new MigraDoc.DocumentObjectModel.Document();
+        var pdf = new MigraDocCore.DocumentObjectModel.Document();
         pdf.Info.Title = document.Title;
 
         var normal = pdf.Styles["Normal"];
         normal.Font.Name = "Segoe UI";
         normal.Font.Size = 10.5;
-        normal.Font.Color = new MigraDoc.DocumentObjectModel.Color(29, 29, 31);
+        normal.Font.Color = new MigraDocCore.DocumentObjectModel.Color(29, 29, 31);
         normal.ParagraphFormat.LineSpacingRule = LineSpacingRule.Multiple;
         normal.ParagraphFormat.LineSpacing = 1.2;
         normal.ParagraphFormat.SpaceAfter = Unit.FromPoint(6);
@@ -160,7 +160,7 @@ public static class DocumentSaver
         if (document.Details.Count > 0)
         {
             var details = section.AddParagraph(string.Join(" · ", document.Details));
-            details.Format.Font.Color = new MigraDoc.DocumentObjectModel.Color(110, 110, 115);
+            details.Format.Font.Color = new MigraDocCore.DocumentObjectModel.Color(110, 110, 115);
             details.Format.SpaceAfter = Unit.FromPoint(14);
         }
 
@@ -230,7 +230,7 @@ public static class DocumentSaver
                 stamp.Format.KeepWithNext = true;
                 stamp.AddFormattedText(turn.Speaker, TextFormat.Bold);
                 var time = stamp.AddFormattedText("  " + turn.Time);
-                time.Color = new MigraDoc.DocumentObjectModel.Color(142, 142, 147);
+                time.Color = new MigraDocCore.DocumentObjectModel.Color(142, 142, 147);
                 time.Size = 9.5;
 
                 var text = section.AddParagraph(turn.Text);
@@ -238,7 +238,8 @@ public static class DocumentSaver
             }
         }
 
-        var pdfRenderer = new PdfDocumentRenderer { Document = pdf };
+        // Unicode, so text outside Windows-1252 (the ◦ bullet, many names) keeps its glyphs.
+        var pdfRenderer = new PdfDocumentRenderer(true) { Document = pdf };
         pdfRenderer.RenderDocument();
         // The existing file is removed first; the save dialog has already asked the person to
         // confirm overwriting it.
@@ -247,7 +248,7 @@ public static class DocumentSaver
     }
 
     /// <summary>Composes the markdown inline spans into the paragraph, keeping the style around each.</summary>
-    private static void AddInline(MigraDoc.DocumentObjectModel.Paragraph paragraph, string markdown)
+    private static void AddInline(MigraDocCore.DocumentObjectModel.Paragraph paragraph, string markdown)
     {
         foreach (var span in MeetingExport.Inline(markdown))
         {
@@ -256,7 +257,7 @@ public static class DocumentSaver
             if (span.Link is { } target)
             {
                 var link = paragraph.AddHyperlink(target, HyperlinkType.Web);
-                link.AddFormattedText(span.Text).Color = new MigraDoc.DocumentObjectModel.Color(112, 90, 166);
+                link.AddFormattedText(span.Text).Color = new MigraDocCore.DocumentObjectModel.Color(112, 90, 166);
             }
             else if (span.Bold)
             {
@@ -294,6 +295,8 @@ public static class DocumentSaver
                 ["Consolas"] = ["consola.ttf", "consolab.ttf", "consolai.ttf", "consolaz.ttf"],
                 ["Arial"] = ["arial.ttf", "arialbd.ttf", "ariali.ttf", "arialbi.ttf"],
             };
+
+        public string DefaultFontName => "Arial";
 
         public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
         {

@@ -268,7 +268,7 @@ public sealed class LivePage
         _meterRow.Visibility = _meeting.IsRecording ? Visibility.Visible : Visibility.Collapsed;
         Set(_status, state switch
         {
-            MeetingState.Recording => (_meeting.Mode == MeetingMode.Room ? "In the room" : "Call") + " · " + TranscriptExporter.Timestamp(_meeting.Elapsed),
+            MeetingState.Recording => (_meeting.Mode == MeetingMode.InPerson ? "In the room" : "Call") + " · " + TranscriptExporter.Timestamp(_meeting.Elapsed),
             MeetingState.Processing p => p.Text,
             MeetingState.Finished => "Transcript saved — it is now under Meeting Notes",
             MeetingState.Error e => e.Message,
@@ -380,7 +380,7 @@ public sealed class LivePage
             {
                 LiveActivity.Listening => "Listening…",
                 LiveActivity.Writing => "Writing it down…",
-                _ => _meeting.Mode == MeetingMode.Room ? "Quiet in the room" : "Quiet on the call",
+                _ => _meeting.Mode == MeetingMode.InPerson ? "Quiet in the room" : "Quiet on the call",
             });
         }
 
@@ -396,7 +396,7 @@ public sealed class LivePage
         {
             LiveActivity.Listening or LiveActivity.Writing => "Words appear as they are spoken.",
             LiveActivity.CatchingUp { Seconds: var behind } => $"About {behind}s behind — every word is recorded and will appear.",
-            _ => _meeting.Mode == MeetingMode.Room
+            _ => _meeting.Mode == MeetingMode.InPerson
                 ? "Recording the room. The transcript starts as soon as someone speaks."
                 : "Recording the call. The transcript starts as soon as someone speaks.",
         });
@@ -645,8 +645,8 @@ public sealed class LivePage
         {
             (MeetingStateItem.ItemKind.Summary, german ? "Zusammenfassung" : "Summary"),
             (MeetingStateItem.ItemKind.Decision, german ? "Entscheidungen" : "Decisions"),
-            (MeetingStateItem.ItemKind.Task, german ? "Aufgaben" : "Action items"),
-            (MeetingStateItem.ItemKind.Question, german ? "Offene Fragen" : "Open questions"),
+            (MeetingStateItem.ItemKind.ActionItem, german ? "Aufgaben" : "Action items"),
+            (MeetingStateItem.ItemKind.OpenQuestion, german ? "Offene Fragen" : "Open questions"),
             (MeetingStateItem.ItemKind.Topic, german ? "Themen" : "Topics"),
         })
         {
@@ -730,7 +730,7 @@ public sealed class LivePage
             var pending = paragraph.SpeakerId == "PENDING";
             // No labels while recording. After the meeting, a speaker not yet worked out gets no
             // label in a room recording.
-            var labelled = !live && paragraph.OpensRun && (!pending || page._meeting.Mode != MeetingMode.Room);
+            var labelled = !live && paragraph.OpensRun && (!pending || page._meeting.Mode != MeetingMode.InPerson);
             var speaker = labelled ? page._meeting.DisplayName(paragraph.SpeakerId) : "";
             // Speaker, start and pending state together decide the label, so it is only rebuilt
             // when one of them changes.

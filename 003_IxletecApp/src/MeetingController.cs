@@ -107,7 +107,7 @@ public sealed class MeetingController : Observable
         // Any of these means no title is asked for. The task completes with null, so awaiting it
         // in WriteNotesAsync never blocks.
         if (id is not { Length: > 0 }
-            || _settings.SummaryBackend != SummaryBackend.FoundryLocal
+            || _settings.SummaryBackend != SummaryBackend.Endpoint
             || _settings.NotesEndpoint.Problem != null
             || !MeetingTitleRules.ShouldName(Words(transcript), transcript.Duration))
             return Task.FromResult<string?>(null);
@@ -157,7 +157,7 @@ public sealed class MeetingController : Observable
     private string? _captureScopeNotice;
     private float _inputLevel, _remoteLevel;
     private MeetingProgress? _progress;
-    private MeetingMode _mode = MeetingMode.Conversation;
+    private MeetingMode _mode = MeetingMode.Online;
 
     public bool IsBusy => _state is MeetingState.Recording or MeetingState.Searching or MeetingState.Processing;
     public bool IsRecording => _state is MeetingState.Recording;
@@ -187,7 +187,7 @@ public sealed class MeetingController : Observable
     {
         Log.File($"meeting: recording {window.AppName} (window \"{window.Title}\")");
         _tappedTitle = window.Title;
-        return BeginAsync(NewNoteTitle, MeetingMode.Conversation, window);
+        return BeginAsync(NewNoteTitle, MeetingMode.Online, window);
     }
 
     /// <summary>Starts from a button, capturing the call if one is found and otherwise just the microphone.</summary>
@@ -216,7 +216,7 @@ public sealed class MeetingController : Observable
               + "Use a dedicated browser window for the call, or mute other tabs.";
         Mode = mode;
         _meetingApp = tapping == null ? "In person"
-            : tapping.Platform == MeetingPlatform.Browser ? tapping.AppName : MeetingPlatforms.DisplayName(tapping.Platform);
+            : tapping.Platform == MeetingPlatform.Other ? tapping.AppName : MeetingPlatforms.DisplayName(tapping.Platform);
         _tapped = tapping;
         _tappedPid = tapping?.Pid;
         _tappedExe = tapping == null ? "" : Path.GetFileNameWithoutExtension(tapping.ExecutablePath);
@@ -436,7 +436,7 @@ public sealed class MeetingController : Observable
     /// <summary>The language model live naming and polishing use, or null when they should not run.</summary>
     private IMeetingTextModel? LiveTextModel()
     {
-        if (_settings.SummaryBackend != SummaryBackend.FoundryLocal) return null;
+        if (_settings.SummaryBackend != SummaryBackend.Endpoint) return null;
         var endpoint = _settings.TextEndpoint;
         return endpoint.Problem == null ? new EndpointMeetingModel(endpoint, CredentialStore.Token(endpoint)) : null;
     }
@@ -508,7 +508,7 @@ public sealed class MeetingController : Observable
                 _tap.OnSamples = s =>
                 {
                     echo?.PushReference(s);
-                    live.Ingest(s, AudioTrack.SystemOutput);
+                    live.Ingest(s, AudioTrack.SystemAudio);
                 };
             }
             _mic.OnSamples = s =>
@@ -543,8 +543,8 @@ public sealed class MeetingController : Observable
         if (_session is not { } live) return false;
         try
         {
-            var steps = MeetingProgress.Finishing(_settings.SummaryBackend == SummaryBackend.FoundryLocal);
-            Report(MeetingProgress.Step.Transcribing, steps);
+            var steps = MeetingProgress.Finishing(_settings.SummaryBackend == SummaryBackend.Endpoint);
+            Report(MeetingProgress.Step.Words, steps);
             await Task.Run(live.FinishAsync);
             RefreshLive();
 
@@ -577,7 +577,7 @@ public sealed class MeetingController : Observable
 
             // The transcript is already durable; notes are written on top of it when a notes backend is chosen.
             PendingSummaryId = transcript.Id;
-            if (_settings.SummaryBackend == SummaryBackend.FoundryLocal)
+            if (_settings.SummaryBackend == SummaryBackend.Endpoint)
                 transcript = await WriteNotesAsync(transcript, _settings.Language, steps, suggestion);
             PendingSummaryId = null;
             var written = new TranscriptStore().ApplyGenerated(transcript, saved);
@@ -616,10 +616,10 @@ public sealed class MeetingController : Observable
     private async Task<MeetingTranscript> WriteNotesAsync(MeetingTranscript transcript,
         TranscriptionLanguage reported, IReadOnlyList<MeetingProgress.Step> steps, Task<string?> title)
     {
-        Report(MeetingProgress.Step.SeparatingSpeakers, steps);
+        Report(MeetingProgress.Step.Speakers, steps);
         transcript = await SpeakerNamer.NameAsync(transcript, _settings);
 
-        Report(MeetingProgress.Step.WritingNotes, steps);
+        Report(MeetingProgress.Step.Notes, steps);
         var summary = await SummariseAsync(transcript, reported);
         if (summary != null) transcript.Summary = summary;
 
@@ -738,7 +738,7 @@ public sealed class MeetingController : Observable
     /// <summary>Writes the notes again from a transcript as it stands, for one whose notes failed or are simply wrong.</summary>
     public async Task<StoredTranscript?> RewriteNotesAsync(StoredTranscript stored)
     {
-        if (_settings.SummaryBackend != SummaryBackend.FoundryLocal) return null;
+        if (_settings.SummaryBackend != SummaryBackend.Endpoint) return null;
 
         PendingSummaryId = stored.Id;
         // The shared error is cleared only when it belongs to the transcript being rewritten.
@@ -839,7 +839,7 @@ public sealed class MeetingController : Observable
         var guidance = _settings.LocalUserName.Length == 0 ? null : "Meeting participant: " + _settings.LocalUserName + ".";
 
         State = new MeetingState.Processing("Transcribing remote audio…");
-        var remote = await whisper.TranscribeAsync(remoteAudio, AudioTrack.SystemOutput, remoteOffset, guidance, _settings.Language);
+        var remote = await whisper.TranscribeAsync(remoteAudio, AudioTrack.SystemAudio, remoteOffset, guidance, _settings.Language);
 
         State = new MeetingState.Processing("Transcribing your microphone…");
         var local = await whisper.TranscribeAsync(localAudio, AudioTrack.Microphone, localOffset, guidance, _settings.Language);
@@ -850,7 +850,7 @@ public sealed class MeetingController : Observable
         var localSegments = EmptyDictation.SpeechOnly(local.Segments, localAudio, localOffset, 16000);
         // The remote track's language is preferred unless nothing was kept from it. The setting is
         // the last resort.
-        var language = (remoteSegments.Count == 0 ? local.Language : remote.Language) ?? _settings.Language;
+        var language = TranscriptionLanguages.FromDetected(remoteSegments.Count == 0 ? local.Language : remote.Language) ?? _settings.Language;
         if (remoteSegments.Count == 0 && localSegments.Count == 0)
         {
             // The levels say whether anything was captured at all.
@@ -879,9 +879,9 @@ public sealed class MeetingController : Observable
         var separatedTrack = MeetingModes.DiarizedTrack(Mode);
         // The audio, offset and segments chosen here must all come from the same track, or the
         // labels fall at the wrong times.
-        var separatedAudio = separatedTrack == AudioTrack.SystemOutput ? remoteAudio : localAudio;
+        var separatedAudio = separatedTrack == AudioTrack.SystemAudio ? remoteAudio : localAudio;
         // The track and its offset name the same file, so they cannot be set independently.
-        double separatedOffset = separatedTrack == AudioTrack.SystemOutput ? remoteOffset : localOffset;
+        double separatedOffset = separatedTrack == AudioTrack.SystemAudio ? remoteOffset : localOffset;
         var toSeparate = kept.Where(s => s.Track == separatedTrack).ToList();
         // The speaker model is fetched if it is missing. A failed download is ignored, and
         // clustering goes on with whatever embedder Shared provides.
@@ -901,15 +901,15 @@ public sealed class MeetingController : Observable
             // In modes where the microphone is the local user, microphone segments skip
             // diarization and carry the user's name.
             if (s.Track == AudioTrack.Microphone && MeetingModes.MicrophoneIsLocalUser(Mode))
-                return new AttributedSegment(s.Start, s.End, s.Text, _settings.LocalUserName, AttributionSource.LocalUser);
+                return new AttributedSegment(s.Start, s.End, s.Text, _settings.LocalUserName, AttributionSource.LocalMicrophone);
             // A segment that was not separated, because it was on the other track, finds no label
             // and is given the generic remote one.
             var speaker = bySegment.GetValueOrDefault(Key(s.Start, s.End));
             return new AttributedSegment(s.Start, s.End, s.Text,
                 speaker ?? TranscriptLabels.RemoteLabel(language),
                 speaker == null
-                    ? (MeetingModes.MicrophoneIsLocalUser(Mode) ? AttributionSource.AutomaticRemote : AttributionSource.AutomaticMicrophone)
-                    : AttributionSource.AutomaticDiarization);
+                    ? (MeetingModes.MicrophoneIsLocalUser(Mode) ? AttributionSource.SoleRemoteParticipant : AttributionSource.Unknown)
+                    : AttributionSource.VoiceSeparation);
         }).ToList();
 
         var transcript = new MeetingTranscript
@@ -933,7 +933,7 @@ public sealed class MeetingController : Observable
         TranscriptsChanged?.Invoke();
 
         // As on the live path, notes are written on top of the saved transcript.
-        if (_settings.SummaryBackend == SummaryBackend.FoundryLocal)
+        if (_settings.SummaryBackend == SummaryBackend.Endpoint)
         {
             PendingSummaryId = transcript.Id;
             try { transcript = await WriteNotesAsync(transcript, language,

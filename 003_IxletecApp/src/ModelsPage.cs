@@ -25,8 +25,8 @@ public sealed class ModelsPage
     /// </summary>
     static string TabKey(ModelJobGroup g) => g switch
     {
-        ModelJobGroup.Notes => "text",
-        ModelJobGroup.Speakers => "speakers",
+        ModelJobGroup.TextGeneration => "text",
+        ModelJobGroup.Diarize => "speakers",
         _ => "speech",
     };
 
@@ -84,7 +84,7 @@ public sealed class ModelsPage
     UIElement Speech()
     {
         var panel = new StackPanel();
-        panel.Children.Add(Ui.Text(ModelJobs.Detail(ModelJobGroup.Speech), 14, secondary: true));
+        panel.Children.Add(Ui.Text(ModelJobs.Detail(ModelJobGroup.SpeechToText), 14, secondary: true));
 
         // "parakeet-ultra" is the settings value for Parakeet and always comes first. Every other
         // id is a catalogue file name, which is why the label lookup only searches models for ids
@@ -104,7 +104,7 @@ public sealed class ModelsPage
                     DictationController.Shared.ReloadModelAsync();
                     Render();
                 })));
-        panel.Children.Add(Ui.SettingRow(ModelJobs.Title(ModelJob.Meeting), ModelJobs.Detail(ModelJob.Meeting),
+        panel.Children.Add(Ui.SettingRow(ModelJobs.Title(ModelJob.MeetingTranscription), ModelJobs.Detail(ModelJob.MeetingTranscription),
             Ui.Combo(speechIds, _s.MeetingModelRaw, id =>
                 id == "parakeet-ultra" ? "Parakeet v3 (recommended)" : models.First(m => m.FileName == id).DisplayName,
                 id => { _s.MeetingModelRaw = id; Render(); })));
@@ -249,10 +249,10 @@ public sealed class ModelsPage
     UIElement Text()
     {
         var panel = new StackPanel();
-        panel.Children.Add(Ui.Text(ModelJobs.Detail(ModelJobGroup.Notes), 14, secondary: true));
+        panel.Children.Add(Ui.Text(ModelJobs.Detail(ModelJobGroup.TextGeneration), 14, secondary: true));
 
         panel.Children.Add(Ui.SettingRow(
-            ModelJobs.Title(ModelJob.Formatting),
+            ModelJobs.Title(ModelJob.DictationCleanup),
             PolishRouter.Explain(_s.PolishBackend, PolishRouter.Resolve(_s.PolishBackend, _s.TextEndpoint.Problem is null), !_s.TextEndpoint.SendsDataOffMachine),
             Ui.Combo(Enum.GetValues<PolishBackendKind>(), _s.PolishBackend, SettingsEnums.DisplayName,
                 k => { _s.PolishBackend = k; Render(); })));
@@ -303,7 +303,7 @@ public sealed class ModelsPage
         panel.Children.Add(MeetingNotes());
 
         // Any language other than English previews the Deutsch rules.
-        var previewLanguage = _s.Language == TranscriptionLanguage.English ? TranscriptionLanguage.English : TranscriptionLanguage.Deutsch;
+        var previewLanguage = _s.Language == TranscriptionLanguage.English ? TranscriptionLanguage.English : TranscriptionLanguage.German;
         TextBox? preview = null;
         // preview is assigned just below, before the first call. The local function captures the
         // variable, not its value at this point.
@@ -313,8 +313,8 @@ public sealed class ModelsPage
         RefreshPreview();
         // Both languages rather than the selected one plus "other": this shows both sets of
         // rules, which is the point of previewing them here.
-        var tabs = Ui.Segmented(new[] { TranscriptionLanguage.Deutsch, TranscriptionLanguage.English },
-            previewLanguage, l => l == TranscriptionLanguage.Deutsch ? "Deutsch" : "English",
+        var tabs = Ui.Segmented(new[] { TranscriptionLanguage.German, TranscriptionLanguage.English },
+            previewLanguage, l => l == TranscriptionLanguage.German ? "Deutsch" : "English",
             l => { previewLanguage = l; RefreshPreview(); });
 
         panel.Children.Add(Ui.With(new Grid { Margin = new(0, 20, 0, 4) },
@@ -367,12 +367,12 @@ public sealed class ModelsPage
         var panel = new StackPanel();
         panel.Children.Add(Heading("Meeting notes"));
         panel.Children.Add(Ui.SettingRow("Summaries",
-            _s.SummaryBackend == SummaryBackend.Off
+            _s.SummaryBackend == SummaryBackend.None
                 ? "The transcript is kept, nothing is sent anywhere, and no summary is written."
                 : $"Written by the language model above when a meeting ends, and used to answer questions about it.",
             Ui.Combo(Enum.GetValues<SummaryBackend>(), _s.SummaryBackend, SettingsEnums.DisplayName, b => { _s.SummaryBackend = b; Render(); }, width: 220)));
         // With summaries off, neither the instructions toggle nor the editor is built.
-        if (_s.SummaryBackend == SummaryBackend.Off) return panel;
+        if (_s.SummaryBackend == SummaryBackend.None) return panel;
 
         var promptToggle = Ui.Icon("\uE76C", 9, "Muted");
         // This glyph marks the expanded state. The glyph set just above marks the collapsed one.
@@ -390,7 +390,7 @@ public sealed class ModelsPage
 
         // One prompt per transcript language: the field edits the set for the language
         // currently chosen.
-        var language = _s.Language == TranscriptionLanguage.Deutsch ? TranscriptionLanguage.Deutsch : TranscriptionLanguage.English;
+        var language = _s.Language == TranscriptionLanguage.German ? TranscriptionLanguage.German : TranscriptionLanguage.English;
         string draft = _s.SummaryInstructions(language);
         Button? save = null;
         // The handler can run before save is assigned below, hence the null check. Save is enabled

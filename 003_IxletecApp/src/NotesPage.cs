@@ -113,8 +113,8 @@ public sealed class NotesPage
             _ask = new AskPanel(
                 MeetingAssistant.Library(AppSettings.Shared),
                 LibrarySuggestions,
-                OpenWithTitles(), pinned: true,
-                hint: () => SelectedFolder is { } chosen
+                OpenWithTitles(), library: true,
+                placeholder: () => SelectedFolder is { } chosen
                     ? $"Ask anything about the meetings in “{chosen.Name}”"
                     : "Ask anything across your meetings — name a time, like “last week”, to keep to it");
 
@@ -771,7 +771,7 @@ public sealed class NotesPage
     void Delete(StoredTranscript stored)
     {
         // Nothing is removed unless the user confirms.
-        if (!Dialogs.Ask($"Delete “{stored.Title}”?", "Its transcript and notes are removed from this PC. The audio recording in the Recordings folder is kept.", "Delete"))
+        if (!Dialogs.Ask($"Delete “{stored.Title}”?", "Its transcript and notes are removed from this PC. The audio recording in the Recordings folder is kept.", "Delete", "Cancel"))
             return;
 
         _store.Delete(stored);

@@ -9,13 +9,13 @@ namespace Ixletec.App;
 public static class PolishRouter
 {
     /// <summary>
-    /// The backend that will serve a request: <c>Gateway</c> when it is the chosen backend and an
-    /// endpoint is configured, otherwise <c>None</c>, so the transcription is inserted unchanged.
+    /// The backend that will serve a request: <c>Endpoint</c> when it is the chosen backend and an
+    /// endpoint is configured, otherwise <c>Passthrough</c>, so the transcription is inserted unchanged.
     /// </summary>
     public static PolishBackendKind Resolve(PolishBackendKind backend, bool endpointConfigured)
-        => backend == PolishBackendKind.Gateway && endpointConfigured
-            ? PolishBackendKind.Gateway
-            : PolishBackendKind.None;
+        => backend == PolishBackendKind.Endpoint && endpointConfigured
+            ? PolishBackendKind.Endpoint
+            : PolishBackendKind.Passthrough;
 
     /// <summary>
     /// One line, in the product's own voice, on how transcriptions are rewritten. Names the backend
@@ -25,16 +25,16 @@ public static class PolishRouter
     public static string Explain(PolishBackendKind configured, PolishBackendKind resolved,
         bool endpointIsLocal = false)
     {
-        // Only the resolved backend decides whether text leaves the machine, so a Gateway setting
+        // Only the resolved backend decides whether text leaves the machine, so an Endpoint setting
         // with no endpoint never reaches the server wording below.
-        if (resolved == PolishBackendKind.Gateway)
+        if (resolved == PolishBackendKind.Endpoint)
             return endpointIsLocal
                 ? "A language model running on this PC rewrites each dictation — it removes fillers by meaning and shapes the text into an email, a list or a short message on its own. Nothing leaves the machine."
                 : "The configured endpoint rewrites each dictation — it removes fillers by meaning and shapes the text into an email, a list or a short message on its own. What you dictate is sent to that server.";
 
         // Reaching here means nothing polishes; the configured value only picks between "chosen
         // off" and "chosen but unconfigured", so the user learns why the setting had no effect.
-        return configured == PolishBackendKind.None
+        return configured == PolishBackendKind.Passthrough
             ? "No polishing. The transcription is inserted unchanged, including any fillers and repetitions. Everything stays on this PC."
             : "No endpoint is configured, so the transcription is inserted unchanged. Configure an endpoint under Models to enable polishing.";
     }

@@ -83,7 +83,7 @@ public sealed class RecordingHud : Window
             Foreground = Frozen(Color.FromArgb(0x8C, 0xFF, 0xFF, 0xFF)),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        _bars = new LevelBars(LevelBars.Pill, barHeight: 20, barWidth: 3, spacing: 2.5, floor: 3, "Accent",
+        _bars = new LevelBars(LevelBars.Pill, height: 20, width: 3, spacing: 2.5, minimum: 3, "Accent",
             (shown, weight) => Frozen(Color.FromArgb(
                 (byte)(255 * (0.28 + 0.72 * Math.Min(1, shown * weight * 1.4))),
                 Violet.R, Violet.G, Violet.B)));
@@ -100,7 +100,7 @@ public sealed class RecordingHud : Window
         ResizeMode = ResizeMode.NoResize;
 
         // The live mic pulses; the other states are plain glyphs.
-        _mic = Motion.Pulse(Glyph("\uE720", VioletBrush), settlingAfter: 1.4, restingOpacity: 0.45);
+        _mic = Motion.Pulse(Glyph("\uE720", VioletBrush), seconds: 1.4, lowest: 0.45);
         _lock = Glyph("\uE72E", VioletBrush);
         _micWaking = Glyph("\uE720", VioletBrush).With(g => g.Opacity = 0.4);
         _spinner = Spinner();

@@ -289,7 +289,7 @@ public sealed class SettingsWindow : Window
     private System.Windows.Controls.Grid UpdatesRow(string detail, string button)
     {
         // The button only starts a check. The status line added below reports the outcome.
-        var row = Ui.SettingRow("Updates", detail, Ui.Outline(button, () => Updates.CheckAsync(manual: true)));
+        var row = Ui.SettingRow("Updates", detail, Ui.Outline(button, () => Updates.CheckAsync(interactive: true)));
 
         TextBlock? status = null;
 
@@ -321,7 +321,7 @@ public sealed class SettingsWindow : Window
 
     private static string LanguageDetail(TranscriptionLanguage l) => l switch
     {
-        TranscriptionLanguage.Automatic =>
+        TranscriptionLanguage.Auto =>
             "Whisper detects the language of each dictation, so you can switch between German and English without changing anything.",
         TranscriptionLanguage.English => "Always transcribe as English.",
         _ => "Always transcribe as German. Slightly more reliable than automatic detection for very short utterances."
@@ -595,7 +595,7 @@ public sealed class SettingsWindow : Window
             Ui.Text("Version " + Updates.CurrentVersion, 12, null, true, false));
         info.VerticalAlignment = VerticalAlignment.Center;
         var actions = Ui.Row(8,
-            Ui.Outline("Check for updates", () => Updates.CheckAsync(manual: true)),
+            Ui.Outline("Check for updates", () => Updates.CheckAsync(interactive: true)),
             Ui.Outline("Website", () => Ui.OpenUrl(AppIdentity.Website.ToString())));
         actions.VerticalAlignment = VerticalAlignment.Center;
 

@@ -70,12 +70,12 @@ public static class Ui
     }
 
     /// <summary>Elements side by side, the given gap apart; null entries are left out.</summary>
-    public static StackPanel Row(double spacing, params UIElement?[] children) => Panel(Orientation.Horizontal, spacing, children);
+    public static StackPanel Row(double spacing, params UIElement?[] children) => Line(Orientation.Horizontal, spacing, children);
 
     /// <summary>Elements one under another, the given gap apart; null entries are left out.</summary>
-    public static StackPanel Stack(double spacing, params UIElement?[] children) => Panel(Orientation.Vertical, spacing, children);
+    public static StackPanel Stack(double spacing, params UIElement?[] children) => Line(Orientation.Vertical, spacing, children);
 
-    private static StackPanel Panel(Orientation orientation, double spacing, UIElement?[] children)
+    private static StackPanel Line(Orientation orientation, double spacing, UIElement?[] children)
     {
         StackPanel panel = new() { Orientation = orientation };
         foreach (UIElement? child in children)
@@ -140,7 +140,8 @@ public static class Ui
             detail is null ? null : Text(detail, 12.5, muted: true)));
         if (control is FrameworkElement element)
         {
-            element.Margin = new Thickness(24, 0, 0, 0);
+            Thickness m = element.Margin;
+            element.Margin = new Thickness(m.Left + 24, m.Top, m.Right, m.Bottom);
             element.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(element, 1);
             row.Children.Add(element);
@@ -149,26 +150,26 @@ public static class Ui
     }
 
     /// <summary>The one action a view is for.</summary>
-    public static Button Filled(string label, Action click) => Button(label, click, "FilledButton");
+    public static Button Filled(string label, Action click) => MakeButton(label, click, "FilledButton");
 
     /// <summary>An action beside the main one, or one of several equal ones.</summary>
-    public static Button Outline(string label, Action click) => Button(label, click, "OutlineButton");
+    public static Button Outline(string label, Action click) => MakeButton(label, click, "OutlineButton");
 
     /// <summary>An action that stays out of the way until the pointer is on it.</summary>
-    public static Button Plain(string label, Action click) => Button(label, click, "PlainButton");
+    public static Button Plain(string label, Action click) => MakeButton(label, click, "PlainButton");
 
     /// <summary>Any content made clickable, without a frame of its own.</summary>
-    public static Button Plain(UIElement content, Action click) => Button(content, click, "PlainButton");
+    public static Button Plain(UIElement content, Action click) => MakeButton(content, click, "PlainButton");
 
     /// <summary>A glyph that does something, with a tooltip that says what.</summary>
     public static Button IconButton(string glyph, string tooltip, Action click, double size = 13) =>
-        Button(Icon(glyph, size), click, "PlainButton").With(b => b.ToolTip = tooltip);
+        MakeButton(Icon(glyph, size), click, "PlainButton").With(b => b.ToolTip = tooltip);
 
     /// <summary>A glyph and a label in one of the three button styles.</summary>
     public static Button LabeledIconButton(string glyph, string label, Action click, string style) =>
-        Button(Row(6, Icon(glyph, 12), new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeights.Medium }), click, style);
+        MakeButton(Row(6, Icon(glyph, 12), new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeights.Medium }), click, style);
 
-    private static Button Button(object content, Action click, string style)
+    private static Button MakeButton(object content, Action click, string style)
     {
         Button button = new() { Content = content };
         button.SetResourceReference(FrameworkElement.StyleProperty, style);
@@ -268,6 +269,7 @@ public static class Ui
         Hint hint = new(field) { Text = text };
         Hints.Add(field, hint);
         field.TextChanged += (_, _) => hint.InvalidateVisual();
+        field.IsVisibleChanged += (_, _) => hint.InvalidateVisual();
         // The adorner layer exists only once the field is in a window, and a page shown again is
         // loaded again, so the hint is added where it is not there yet.
         void Attach()
@@ -280,13 +282,16 @@ public static class Ui
     }
 
     /// <summary>Draws a placeholder over its field while the field is empty.</summary>
-    private sealed class Hint(TextBox field) : Adorner(field)
+    private sealed class Hint : Adorner
     {
         public string Text = "";
 
+        public Hint(TextBox field) : base(field) => IsHitTestVisible = false;
+
         protected override void OnRender(DrawingContext dc)
         {
-            if (field.Text.Length > 0) return;
+            TextBox field = (TextBox)AdornedElement;
+            if (field.Text.Length > 0 || !field.IsVisible) return;
             FormattedText line = new(Text, CultureInfo.CurrentUICulture, field.FlowDirection,
                 new Typeface(field.FontFamily, field.FontStyle, FontWeights.Normal, field.FontStretch), field.FontSize,
                 field.TryFindResource("Muted") as Brush ?? Brushes.Gray, VisualTreeHelper.GetDpi(field).PixelsPerDip)

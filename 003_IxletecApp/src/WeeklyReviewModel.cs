@@ -33,7 +33,7 @@ public sealed class WeeklyReviewModel
 
     /// <summary>True when a cloud text model is set up to write with. Asked when the button is drawn,
     /// so it is never stale.</summary>
-    public bool CanWrite => _settings.SummaryBackend == SummaryBackend.Cloud && _settings.TextEndpoint.Problem is null;
+    public bool CanWrite => _settings.SummaryBackend == SummaryBackend.Endpoint && _settings.TextEndpoint.Problem is null;
 
     /// <summary>True while the model is answering for the week now on screen.</summary>
     public bool IsWritingShownWeek => Writing == WeeklyReview.Key(Week);
