@@ -61,7 +61,9 @@ public static class AudioDevices
     {
         HashSet<uint> playing = [];
         using MMDeviceEnumerator enumerator = new();
+        // Disposing each device also drops the session notifications its manager registered.
         foreach (MMDevice device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+        using (device)
         {
             SessionCollection sessions = device.AudioSessionManager.Sessions;
             for (int i = 0; i < sessions.Count; i++)

@@ -75,6 +75,9 @@ public sealed class ProcessAudioTap
         {
             _feed = TestAudioFeed.FromEnvironment(TestAudioFeed.CallAudioVariable, DeliverSamples);
             if (_feed is not null) { _feed.Start(); return; }
+            // Loopback delivers nothing while nothing plays; the gaps are filled with silence so
+            // the file stays in step with the microphone.
+            _filler.Start(sessionClock);
             try
             {
                 TapProcess((uint)pid);
@@ -85,9 +88,6 @@ public sealed class ProcessAudioTap
                 Log.File($"call audio: {appName} cannot be recorded alone ({found.Message}); recording everything played");
                 TapEverything();
             }
-            // Loopback delivers nothing while nothing plays; the gaps are filled with silence so
-            // the file stays in step with the microphone.
-            _filler.Start(sessionClock);
             _gaps = new Timer(_ => FillGaps(), null, 250, 250);
         }
         catch
@@ -223,8 +223,11 @@ public sealed class ProcessAudioTap
 
     private void FillGaps()
     {
-        long missing = _filler.Missing(MicRecorder.Clock);
-        if (missing > 0) DeliverSamples(new float[missing]);
+        lock (_gate)
+        {
+            long missing = _filler.Missing(MicRecorder.Clock);
+            if (missing > 0) DeliverSamples(new float[missing]);
+        }
     }
 
     private void DeliverSamples(float[] samples)

@@ -61,12 +61,13 @@ public static class ObsidianExport
         var digest = Digest(note);
         try
         {
-            if (!force && filing.Path is { } before && File.Exists(before) && Digest(File.ReadAllText(before)) != filing.Digest)
-                return new Outcome.Skipped("the note was edited in Obsidian since it was filed");
+            var edited = filing.Path is { } before && File.Exists(before) && Digest(File.ReadAllText(before)) != filing.Digest;
+            if (edited && !force) return new Outcome.Skipped("the note was edited in Obsidian since it was filed");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, note);
-            // A renamed meeting or another customer moves the note rather than copying it.
-            if (filing.Path is { } old && !string.Equals(old, path, StringComparison.OrdinalIgnoreCase) && File.Exists(old)) File.Delete(old);
+            // A renamed meeting or another customer moves the note rather than copying it; an
+            // edited note stays where it is.
+            if (!edited && filing.Path is { } old && !string.Equals(old, path, StringComparison.OrdinalIgnoreCase) && File.Exists(old)) File.Delete(old);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
