@@ -33,7 +33,7 @@ public sealed class ProcessAudioTap
     private double _firstSampleAt = -1;
     private DateTime _startedAt;
 
-    /// <summary>Raised, on the capture thread, when the capture stops of its own accord.</summary>
+    /// <summary>Raised when the capture stops of its own accord.</summary>
     public event Action<Exception>? Failed;
 
     /// <summary>Called with every block of 16 kHz mono samples as it arrives.</summary>
