@@ -64,13 +64,14 @@ public sealed class MeetingDetail
     {
         var transcript = _stored.Transcript;
         var id = _stored.Id;
+        var recorded = Recorded;
         _header.Children.Clear();
         _content.Children.Clear();
 
         var actions = Ui.Row(2,
-            Recorded ? Ui.IconButton("\uE768", "Play the recording", _player.Toggle, 15) : null,
+            recorded ? Ui.IconButton("\uE768", "Play the recording", _player.Toggle, 15) : null,
             Ui.IconButton("\uE716", "Who spoke? Name the voices", WhoSpoke, 15),
-            Ui.IconButton("\uE72C", "Write the notes again", () => _meetings.RewriteNotesAsync(_stored), 15)
+            Ui.IconButton("\uE72C", "Write the notes again", () => _ = _meetings.RewriteNotesAsync(_stored), 15)
                 .With(b => b.IsEnabled = _meetings.PendingSummaryId is null),
             ObsidianPanel.Button(() => _stored),
             DocumentSaver.Button(() => _stored.Title, include => MeetingExport.For(_stored.Transcript, include)));
@@ -137,7 +138,7 @@ public sealed class MeetingDetail
             // The speaker is named where a run of theirs begins; the time plays from there.
             var label = p.OpensRun ? Ui.Row(8,
                 Ui.Text(p.Speaker, 13, FontWeights.SemiBold).With(t => t.Foreground = Theme.Speaker(p.Speaker)),
-                Recorded ? Ui.Plain(time, () => Play(p.Start)) : time) : null;
+                recorded ? Ui.Plain(time, () => Play(p.Start)) : time) : null;
             _content.Children.Add(Ui.Stack(4, label, Ui.Text(p.Text, 14, wrap: true),
                     talkedOver.Any(s => s >= p.Start && s < end) ? Ui.Text("people talking at the same time", 11.5, muted: true) : null)
                 .With(s => s.Margin = new Thickness(0, p.OpensRun ? 16 : 4, 0, 0)));
