@@ -1,11 +1,11 @@
 namespace Ixletec.Core;
 
-/// <summary>Words with coordinates relative to the start of the audio passed in.</summary>
+/// <summary>Words timed on the meeting clock, in seconds.</summary>
 public interface ISegmentTranscriber
 {
     /// <summary>
-    /// startMs places the audio in the meeting; the returned words are still relative to the
-    /// samples passed in.
+    /// startMs places the audio in the meeting; the returned words are timed from it, on the
+    /// meeting clock, as LiveTranscriber stores them.
     /// </summary>
     Task<List<TimedWord>> TranscribeAsync(float[] samples, AudioTrack source, int startMs,
         CancellationToken ct = default);

@@ -67,38 +67,30 @@ public sealed class CloudStandIn : IDisposable
         using var body = new MemoryStream();
         context.Request.InputStream.CopyTo(body);
         var (status, reply) = (200, "");
-        if (path.EndsWith("/audio/transcriptions"))
+        if (context.Request.HttpMethod == "POST")
         {
-            var form = Form(body.ToArray(), context.Request.ContentType!);
-            Record(path, context, "", form.GetValueOrDefault("model"));
-            var wav = Encoding.Latin1.GetBytes(form["file"]);
-            var samples = new float[(wav.Length - 44) / 2];
-            for (var i = 0; i < samples.Length; i++) samples[i] = BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(44 + i * 2)) / 32768f;
-            reply = new JsonObject { ["text"] = Heard(samples), ["language"] = form.GetValueOrDefault("language") ?? "german" }.ToJsonString();
-        }
-        else if (context.Request.HttpMethod == "POST")
-        {
-            var json = JsonNode.Parse(body.ToArray())!;
-            var prompt = (string)json["messages"]![0]!["content"]!;
-            var model = (string?)json["model"];
+            var transcription = path.EndsWith("/audio/transcriptions");
+            var form = transcription ? Form(body.ToArray(), context.Request.ContentType!) : [];
+            var json = transcription ? null : JsonNode.Parse(body.ToArray())!;
+            var prompt = json is null ? "" : (string)json["messages"]![0]!["content"]!;
+            var model = json is null ? form.GetValueOrDefault("model") : (string?)json["model"];
             Record(path, context, prompt, model);
             var anthropic = path.EndsWith("/v1/messages");
             if (model?.StartsWith("down") == true) (status, reply) = (503, model + " is down");
             else if (anthropic && context.Request.Headers["x-api-key"] is not { Length: > 0 }) (status, reply) = (401, "no key");
+            else if (transcription) reply = new JsonObject { ["text"] = Heard(Samples(form["file"])), ["language"] = form.GetValueOrDefault("language") ?? "german" }.ToJsonString();
             else reply = anthropic
                 ? new JsonObject { ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = Chat(prompt) }) }.ToJsonString()
                 : new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["content"] = Chat(prompt) } }) }.ToJsonString();
         }
-        else if (path.EndsWith("/models"))
-        {
-            Record(path, context, "", null);
-            reply = new JsonObject { ["data"] = new JsonArray(Models.Select(m => (JsonNode)new JsonObject { ["id"] = m }).ToArray()) }.ToJsonString();
-        }
         else
         {
             Record(path, context, "", null);
-            // A download: the path repeated, so its size and content follow from what was asked.
-            (status, reply) = path.Contains("missing") ? (404, "") : (200, string.Concat(Enumerable.Repeat(path, 5000)));
+            // Anything but the model list is a download: the path repeated, so its size and
+            // content follow from what was asked.
+            (status, reply) = path.EndsWith("/models")
+                ? (200, new JsonObject { ["data"] = new JsonArray([.. Models.Select(m => new JsonObject { ["id"] = m })]) }.ToJsonString())
+                : path.Contains("missing") ? (404, "") : (200, string.Concat(Enumerable.Repeat(path, 5000)));
         }
         var bytes = Encoding.UTF8.GetBytes(reply);
         context.Response.StatusCode = status;
@@ -110,6 +102,15 @@ public sealed class CloudStandIn : IDisposable
     private void Record(string path, HttpListenerContext context, string prompt, string? model)
     {
         lock (Requests) Requests.Add(new(path, context.Request.Headers, prompt, model));
+    }
+
+    /// <summary>The samples of an uploaded 16-bit WAV.</summary>
+    private static float[] Samples(string file)
+    {
+        var wav = Encoding.Latin1.GetBytes(file);
+        var samples = new float[(wav.Length - 44) / 2];
+        for (var i = 0; i < samples.Length; i++) samples[i] = BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(44 + i * 2)) / 32768f;
+        return samples;
     }
 
     /// <summary>The fields of a multipart body, each as Latin-1 text so that bytes survive.</summary>

@@ -52,9 +52,11 @@ public class DictationTests
         Assert.False(silence.Observe(0.6f, 20));
         Assert.False(silence.Observe(0.02f, 49.9));
         Assert.True(silence.Observe(0.02f, 50));
-        // A room getting louder is not somebody talking.
+        // A fan switching on is not somebody talking.
         var fan = new HandsFreeSilence(30, startedAt: 0);
-        Assert.True(Enumerable.Range(0, 31).Select(s => fan.Observe(0.02f + s * 0.01f, s)).Last());
+        var stopped = false;
+        for (var second = 0; second <= 30; second++) stopped = fan.Observe(second < 10 ? 0.02f : 0.2f, second);
+        Assert.True(stopped);
     }
 
     [Fact]
@@ -141,8 +143,7 @@ public class DictationTests
         settings.EmailBullets = false;
         var prompt = PolishPrompt.Build("hi", new PolishContext { Language = TranscriptionLanguage.English, Preferences = settings.PolishPreferences });
         Assert.Contains("still apply):\nNever use exclamation marks.", prompt);
-        System.IO.File.WriteAllText("/tmp/prompt.txt", prompt + "\n=====\n" + PolishInstructions.DefaultFormatting(TranscriptionLanguage.English));
-        Assert.Single(prompt.Split(PolishInstructions.DefaultFormatting(TranscriptionLanguage.English))[1..]);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(prompt, "5. PROSE"));
         Assert.Contains("complete prose instead of bullet points", prompt);
 
         settings.SummaryPromptRaw = "  " + SummaryPrompt.Notes.Replace("\n", "\n   ");
@@ -164,12 +165,14 @@ public class DictationTests
             failed.AddRange(FormatCheck.Violations(answer, check).Select(v => check.Name + ": " + v));
         }
         Assert.Equal(FormatCheck.Cases.Length, cloud.Requests.Count);
-        System.IO.File.WriteAllLines("/tmp/failed.txt", failed);
-        Assert.Equal([""], failed);
+        // An answer that is the dictation as it was spoken breaks every rule but "not obeyed".
+        Assert.Equal(10, failed.Count);
+        Assert.Equal(["not an instruction"], FormatCheck.Cases.Select(c => c.Name).Where(n => !failed.Any(f => f.StartsWith(n + ":"))));
         var plain = FormatCheck.Cases[1];
-        Assert.Equal(["a question gets a question mark", "only the finished text, without quotation marks around it",
-            "no backticks in an app that does not render Markdown", "filler sounds are removed"],
-            FormatCheck.Violations("\"Hey um send `deck`\"", plain));
+        Assert.Equal(["a question gets a question mark", "no backticks in an app that does not render Markdown", "filler sounds are removed"],
+            FormatCheck.Violations("Hey um send `deck`", plain));
+        Assert.Equal(["only the finished text, without quotation marks around it"],
+            FormatCheck.Violations("“Das Angebot liegt bei 3.500 €.”", FormatCheck.Cases[^1]));
         Assert.Equal(["the answer is empty"], FormatCheck.Violations(" \r\n", plain));
     }
 }
