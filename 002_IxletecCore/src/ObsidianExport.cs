@@ -5,7 +5,7 @@ namespace Ixletec.Core;
 
 /// <summary>
 /// Files a meeting's notes in the user's Obsidian vault, as letter › customer › date and title:
-/// <c>A/Acme/2025-03-04 Kick-off.md</c>. What was filed, where, and the digest of what was written
+/// <c>s/Schwarz/15.10 Kickoff.md</c>. What was filed, where, and the digest of what was written
 /// go into the meeting's <see cref="ObsidianFiling"/>, so a later sync rewrites the same note and
 /// leaves one alone that was edited in Obsidian since.
 /// </summary>
@@ -19,26 +19,23 @@ public static class ObsidianExport
 
     /// <summary>The customers already in the vault folder: the folders under its letter folders.</summary>
     public static List<string> Customers(string root) =>
+        CustomerFolders(root).Select(d => Path.GetFileName(d)).Order(StringComparer.CurrentCultureIgnoreCase).ToList();
+
+    private static IEnumerable<string> CustomerFolders(string root) =>
         !Directory.Exists(root) ? []
-            : Directory.GetDirectories(root)
-                .Where(d => Path.GetFileName(d).Length == 1)
-                .SelectMany(Directory.GetDirectories)
-                .Select(d => Path.GetFileName(d))
-                .Order(StringComparer.CurrentCultureIgnoreCase)
-                .ToList();
+            : Directory.GetDirectories(root).Where(d => Path.GetFileName(d).Length == 1).SelectMany(Directory.GetDirectories);
 
     /// <summary>
-    /// Where the note goes; null without a customer. A customer already in the vault keeps the
-    /// spelling of its folder.
+    /// Where the note goes; null without a customer. A customer folder that exists is used, whatever
+    /// its spelling; one that does not goes under the lower-case first letter.
     /// </summary>
     public static string? Destination(string root, string customer, string title, DateTimeOffset startedAt)
     {
         var name = Clean(customer);
         if (name.Length == 0) return null;
-        name = Customers(root).FirstOrDefault(c => string.Equals(c, name, StringComparison.CurrentCultureIgnoreCase)) ?? name;
-        var letter = char.IsLetter(name[0]) ? char.ToUpperInvariant(name[0]).ToString() : "#";
-        var file = MeetingExport.FileName($"{startedAt.LocalDateTime:yyyy-MM-dd} {title}", MeetingExport.Format.Markdown);
-        return Path.Combine(root, letter, name, file);
+        var folder = CustomerFolders(root).FirstOrDefault(d => string.Equals(Path.GetFileName(d), name, StringComparison.CurrentCultureIgnoreCase))
+            ?? Path.Combine(root, char.IsLetter(name[0]) ? char.ToLowerInvariant(name[0]).ToString() : "#", name);
+        return Path.Combine(folder, MeetingExport.FileName($"{startedAt.LocalDateTime:dd.MM} {title}", MeetingExport.Format.Markdown));
     }
 
     /// <summary>

@@ -27,8 +27,9 @@ public sealed record Vocabulary
                      .Select(t => t with { Heard = t.Heard.Trim().Length == 0 ? t.Written : t.Heard.Trim() })
                      .OrderByDescending(t => t.Heard.Length))
         {
-            // Spaces in a heard phrase match any run of white space; a match must not sit inside a word.
-            var pattern = @"(?<![\w-])" + string.Join(@"\s+", term.Heard.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Regex.Escape)) + @"(?![\w-])";
+            // A space, a dot and a hyphen between the heard words match each other; a match must not
+            // sit inside a word.
+            var pattern = @"(?<![\w-])" + string.Join(@"[\s.-]+", term.Heard.Split([' ', '.', '-'], StringSplitOptions.RemoveEmptyEntries).Select(Regex.Escape)) + @"(?![\w-])";
             text = Regex.Replace(text, pattern, _ => term.Written, RegexOptions.IgnoreCase);
         }
         return text;

@@ -942,6 +942,7 @@ public sealed class MeetingController : Observable
         }
         var written = new TranscriptStore().ApplyGenerated(transcript, saved);
         SettleTitleSuggestion(written);
+        ObsidianAfterMeeting(written);
         return written.Transcript;
     }
 

@@ -118,6 +118,9 @@ public sealed class MeetingDetail
                     Ui.Outline("Who spoke?", WhoSpoke))), 12, "Lavender")
                 .With(c => c.Margin = new Thickness(0, 0, 0, 14)));
 
+        // Why the notes are missing or incomplete is known for the meeting just recorded.
+        if (heard && _meetings.SummaryError is { } problem)
+            _content.Children.Add(Ui.Notice(problem, true).With(n => n.Margin = new Thickness(0, 0, 0, 14)));
         _content.Children.Add(Ui.SectionLabel("Notes").With(t => t.Margin = new Thickness(0, 0, 0, 10)));
         if (_meetings.PendingSummaryId == id)
             _content.Children.Add(Ui.Row(8, Motion.TypingDots(), Ui.Text("Writing your notes…", 13.5, muted: true)));

@@ -376,7 +376,7 @@ public static class FormatCheckRunner
 {
     public static int Run()
     {
-        var endpoint = Ixletec.Core.AppSettings.Shared.TextEndpoint;
+        var endpoint = Ixletec.Core.AppSettings.Shared.Cloud;
         // Uses the user's configured endpoint and stored token, so the result reflects that model
         // and not a fixed one.
         var polisher = new Ixletec.Core.EndpointPolisher(endpoint, Ixletec.Core.CredentialStore.Token(endpoint));

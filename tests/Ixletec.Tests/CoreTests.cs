@@ -34,7 +34,7 @@ public class CoreTests
         };
 
         Assert.Equal("Deploy on STACKIT with Ixletec, not stackitude.",
-            vocabulary.Apply("Deploy on Stack  it with IXLETEC, not stackitude."));
+            vocabulary.Apply("Deploy on Stack.It with IXLETEC, not stackitude."));
         Assert.Equal("", vocabulary.Apply(""));
         Assert.Equal(vocabulary with { Terms = [.. vocabulary.Terms] }, vocabulary);
     }

@@ -87,14 +87,14 @@ public class LibraryTests
 
         var filed = Assert.IsType<ObsidianExport.Outcome.Filed>(ObsidianExport.Sync(meeting, filing, vault, settings.ObsidianIncludesTranscript));
         settings.ObsidianFilings = filings;
-        Assert.Equal(Path.Combine(vault, "A", "Acme", $"{Monday.LocalDateTime:yyyy-MM-dd} ACME kick-off.md"), filed.Path);
+        Assert.Equal(Path.Combine(vault, "A", "Acme", $"{Monday.LocalDateTime:dd.MM} ACME kick-off.md"), filed.Path);
         Assert.DoesNotContain("Hello.", File.ReadAllText(filed.Path));
 
         File.AppendAllText(filed.Path, "my own line");
         var kept = new AppSettings(Paths.SettingsFile).ObsidianFilings["acme"];
         Assert.IsType<ObsidianExport.Outcome.Skipped>(ObsidianExport.Sync(meeting, kept, vault, false));
         var moved = Assert.IsType<ObsidianExport.Outcome.Filed>(ObsidianExport.Sync(meeting, kept, vault, true, "Globex", force: true));
-        Assert.StartsWith(Path.Combine(vault, "G", "Globex"), moved.Path);
+        Assert.StartsWith(Path.Combine(vault, "g", "Globex"), moved.Path);
         Assert.Contains("Hello.", File.ReadAllText(moved.Path));
         Assert.EndsWith("my own line", File.ReadAllText(filed.Path));
     }
