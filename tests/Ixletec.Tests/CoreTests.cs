@@ -54,4 +54,15 @@ public class CoreTests
         Assert.Null(folders.FolderFor("m1", "acme"));
         Assert.False(folders.Rename(other.Id, "acme"));
     }
+
+    [Fact]
+    public void TheSpokenLanguageIsReadFromTheWordsWhenNoneIsReported()
+    {
+        Assert.Equal(TranscriptionLanguage.German,
+            SpokenLanguage.Resolve("kannst du mir bitte die Zahlen schicken", null, TranscriptionLanguage.Auto, TranscriptionLanguage.English));
+        Assert.Equal(TranscriptionLanguage.English,
+            SpokenLanguage.Resolve("can you send me the numbers please", null, TranscriptionLanguage.Auto, TranscriptionLanguage.German));
+        // Too little to go on: the last dictation's language stays.
+        Assert.Equal(TranscriptionLanguage.German, SpokenLanguage.Resolve("Okay.", null, TranscriptionLanguage.Auto, TranscriptionLanguage.German));
+    }
 }
