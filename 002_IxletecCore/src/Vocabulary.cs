@@ -40,6 +40,13 @@ public sealed record Vocabulary
         Terms.Select(t => t.Written.Trim()).Where(w => w.Length > 0).Distinct().ToList();
 
     /// <summary>
+    /// The written forms as a Whisper prompt: "Ixletec, PDFsharp." for those two; null with none,
+    /// so no prompt is passed.
+    /// </summary>
+    public string? WhisperPrompt() =>
+        WrittenForms() is { Count: > 0 } written ? string.Join(", ", written) + "." : null;
+
+    /// <summary>
     /// The sentence that tells a language model how the user's terms are spelled, in the prompt's
     /// language; null when there are none.
     /// </summary>

@@ -888,12 +888,7 @@ public sealed class DictationController : Observable
 
         // Whisper reads it as text written before the recording, so its tokens
         // bias that one recording towards the user's own written forms.
-        var written = _settings.Vocabulary.WrittenForms();
-        // For written forms "Ixletec" and "PDFsharp" the prompt is "Ixletec, PDFsharp."; with
-        // none, no prompt is passed.
-        var prompt  = written is { Count: > 0 }
-            ? string.Join(", ", written) + "."
-            : null;
+        var prompt = _settings.Vocabulary.WhisperPrompt();
 
         return await _engine.TranscribeAsync(samples, AudioTrack.Microphone, 0, prompt, language, false, cancel);
     }

@@ -27,10 +27,7 @@ public sealed class WhisperSegmentTranscriber : ISegmentTranscriber, IVocabulary
     public async Task<List<TimedWord>> TranscribeAsync(float[] samples, AudioTrack source, int startMs,
         CancellationToken ct = default)
     {
-        // The same prompt as dictation: "Ixletec, PDFsharp." for those two written forms.
-        var written = _vocabulary.WrittenForms();
-        var prompt = written.Count > 0 ? string.Join(", ", written) + "." : null;
-        var result = await _engine.TranscribeAsync(samples, source, startMs / 1000.0, prompt, _language,
+        var result = await _engine.TranscribeAsync(samples, source, startMs / 1000.0, _vocabulary.WhisperPrompt(), _language,
             wordTimestamps: true, ct: ct).ConfigureAwait(false);
         return result.Words ?? [];
     }
