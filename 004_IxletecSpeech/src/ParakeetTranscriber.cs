@@ -45,27 +45,21 @@ public sealed class ParakeetTranscriber : ISegmentTranscriber, IDisposable
     public async Task<string> DictateAsync(float[] samples, CancellationToken ct) =>
         (await DecodeAsync(samples, ct).ConfigureAwait(false)).Text;
 
-    /// <summary>One word per token that opens one, on the meeting clock.</summary>
+    /// <summary>
+    /// The tokens joined into words the way Whisper's are (a "▁" opens a word), on the meeting
+    /// clock. A token ends where the next begins; the last at the end of the samples.
+    /// </summary>
     public async Task<List<TimedWord>> TranscribeAsync(float[] samples, AudioTrack source, int startMs,
         CancellationToken ct = default)
     {
         var result = await DecodeAsync(samples, ct).ConfigureAwait(false);
-        var words = new List<TimedWord>();
-        var offset = startMs / 1000.0;
-        for (var i = 0; i < result.Tokens.Length; i++)
-        {
-            var token = result.Tokens[i].Replace('▁', ' ');
-            double start = offset + result.Timestamps[i];
-            // A token ends where the next begins; the last at the end of the samples.
-            double end = offset + (i + 1 < result.Tokens.Length ? result.Timestamps[i + 1] : samples.Length / 16000.0);
-            if (words.Count == 0 || token.StartsWith(' '))
-            {
-                if (token.Trim().Length > 0) words.Add(new TimedWord(token.Trim(), start, end));
-            }
-            else words[^1] = words[^1] with { Text = words[^1].Text + token, End = end };
-        }
-        return words;
+        var ends = result.Timestamps.Skip(1).Append(samples.Length / 16000f);
+        return WhisperWordAssembler.Assemble(result.Tokens.Zip(result.Timestamps, ends).Select(t =>
+            new WhisperWordAssembler.Token(t.First.Replace('▁', ' '), Centiseconds(t.Second), Centiseconds(t.Third))),
+            startMs / 1000.0);
     }
+
+    private static int Centiseconds(float seconds) => (int)Math.Round(seconds * 100);
 
     private async Task<OfflineRecognizerResult> DecodeAsync(float[] samples, CancellationToken ct)
     {
