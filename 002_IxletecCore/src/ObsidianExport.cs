@@ -53,6 +53,10 @@ public static class ObsidianExport
             : filing.Customer ?? (known.Count == 1 ? known[0] : null);
         if (Destination(root, customer ?? "", transcript.Title, transcript.StartedAt) is not { } path)
             return new Outcome.Skipped("no customer to file it under");
+        // Another meeting's note already stands there: this one takes its start time in its name.
+        if (File.Exists(path) && !string.Equals(filing.Path, path, StringComparison.OrdinalIgnoreCase))
+            path = Path.Combine(Path.GetDirectoryName(path)!, MeetingExport.FileName(
+                $"{transcript.StartedAt.LocalDateTime:dd.MM HH.mm} {transcript.Title}", MeetingExport.Format.Markdown));
 
         var note = MeetingExport.Markdown(MeetingExport.For(transcript, includeTranscript));
         var digest = Digest(note);

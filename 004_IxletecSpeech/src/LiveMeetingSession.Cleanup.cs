@@ -20,7 +20,8 @@ public sealed partial class LiveMeetingSession
             var context = all.TakeWhile(t => t.Id != batch[0].Id).TakeLast(TranscriptCleaner.ContextLines).ToList();
             var clean = await cleaner.CleanAsync(batch.ToList(),
                 id => MeetingTimelineReader.DisplayName(id, labels, _localUserName, language, Mode),
-                language, vocabulary, context: context).ConfigureAwait(false);
+                language, vocabulary, context: context,
+                meetingTerms: TranscriptCleaner.MeetingTerms(all.Select(t => t.DisplayText))).ConfigureAwait(false);
             foreach (var t in batch)
                 if (clean.TryGetValue(t.Id, out var text)) db.SetCleanText(text, t.Id, t.RawText);
         }

@@ -19,9 +19,11 @@ public sealed class ParakeetTranscriber : ISegmentTranscriber, IDisposable
     /// <summary>Cannot be told the meeting's language, so the meeting's guard judges what it hears.</summary>
     public bool IsToldLanguage => false;
 
-    /// <summary>Fetches whatever files are missing, then loads the model.</summary>
+    /// <summary>Fetches whatever files are missing when a progress reporter asks for the download
+    /// (without one, missing files fail the load so the caller can fall back), then loads the model.</summary>
     public async Task LoadAsync(IProgress<double>? progress = null)
     {
+        if (!IsDownloaded && progress == null) throw new FileNotFoundException("The Parakeet model is not downloaded.");
         if (!IsDownloaded) await Files.DownloadAsync(progress).ConfigureAwait(false);
         var config = new OfflineRecognizerConfig
         {

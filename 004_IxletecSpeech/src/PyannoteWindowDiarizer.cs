@@ -19,6 +19,7 @@ public sealed class PyannoteWindowDiarizer : IWindowDiarizer
     public static async Task DownloadAsync()
     {
         foreach (var bundle in Bundles) await bundle.DownloadAsync().ConfigureAwait(false);
+        NeuralSpeakerEmbedder.Reload();
     }
 
     /// <summary>pyannote segmentation 3.0 reads 10 s at 16 kHz at a time.</summary>

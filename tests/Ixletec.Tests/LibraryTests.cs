@@ -100,6 +100,24 @@ public class LibraryTests
     }
 
     [Fact]
+    public void TwoMeetingsOfOneTitleOnOneDayKeepANoteEach()
+    {
+        Sandbox.Fresh();
+        var vault = Directory.CreateDirectory(Path.Combine(Paths.Root, "vault", "a", "Acme")).Parent!.Parent!.FullName;
+        var morning = Make.Meeting("m1", "Acme sync", Monday, ("Ann", 0, "Morning."));
+        var afternoon = Make.Meeting("m2", "Acme sync", Monday.AddHours(5), ("Bob", 0, "Afternoon."));
+        ObsidianFiling first = new(), second = new();
+
+        var one = Assert.IsType<ObsidianExport.Outcome.Filed>(ObsidianExport.Sync(morning, first, vault, true));
+        var two = Assert.IsType<ObsidianExport.Outcome.Filed>(ObsidianExport.Sync(afternoon, second, vault, true));
+        Assert.NotEqual(one.Path, two.Path);
+        Assert.Equal(two, ObsidianExport.Sync(afternoon, second, vault, true));
+        ObsidianExport.Sync(afternoon, second, vault, true, "Globex", force: true);
+        Assert.Contains("Morning.", File.ReadAllText(one.Path));
+        Assert.False(File.Exists(two.Path));
+    }
+
+    [Fact]
     public async Task TheWeeklyReviewIsWrittenFromThatWeeksMeetingsAndKept()
     {
         using var cloud = new CloudStandIn

@@ -7,11 +7,11 @@ using Xunit;
 namespace Ixletec.Tests;
 
 /// <summary>Hears whose track a stretch is on and the second it starts at: "I began at 4", "the call answered at 4".</summary>
-public sealed class PlaceTranscriber : ISegmentTranscriber
+public sealed class PlaceTranscriber(string me = "I") : ISegmentTranscriber
 {
     public Task<List<TimedWord>> TranscribeAsync(float[] samples, AudioTrack source, int startMs, CancellationToken ct = default)
     {
-        var words = $"{(source == AudioTrack.Microphone ? "I began" : "the call answered")} at {startMs / 1000}".Split(' ');
+        var words = $"{(source == AudioTrack.Microphone ? me + " began" : "the call answered")} at {startMs / 1000}".Split(' ');
         double from = startMs / 1000.0, each = samples.Length / 16000.0 / words.Length;
         return Task.FromResult(words.Select((w, i) => new TimedWord(w, from + i * each, from + (i + 1) * each)).ToList());
     }
@@ -62,15 +62,16 @@ public class MeetingTests
         };
         var settings = cloud.Settings();
         var directory = Path.Combine(Paths.Recordings, "room");
-        using var live = new LiveMeetingSession(directory, "room", "Workshop", Started, "Ann", new PlaceTranscriber(), TranscriptionLanguage.English,
+        using var live = new LiveMeetingSession(directory, "room", "Workshop", Started, "Ann", new PlaceTranscriber("Ann of ACME"), TranscriptionLanguage.English,
             new EndpointMeetingModel(settings.TextEndpoint, CredentialStore.Token(settings.TextEndpoint)), MeetingMode.InPerson);
         Feed(live, AudioTrack.Microphone, Make.Speech(0.5, 1.5, 2).Concat(Make.Speech(0, 1.5, 2)).ToArray());
         await live.FinishAsync();
 
         var transcript = new MeetingTimelineReader(live.Database)
             .Transcript("room", "Workshop", Started, "Ann", TranscriptionLanguage.English, MeetingMode.InPerson);
-        Assert.Equal(["I began at 0.", "I began at 3."], transcript.Segments.Select(s => s.Text));
+        Assert.Equal(["Ann of ACME began at 0.", "Ann of ACME began at 3."], transcript.Segments.Select(s => s.Text));
         Assert.Equal("**Summary**\n- 2 lines were said.\n", transcript.Summary);
+        Assert.Contains(cloud.Requests, r => r.Prompt.Contains("Names and abbreviations used in this meeting so far: ACME."));
     }
 
     [Fact]
