@@ -333,7 +333,7 @@ public sealed partial class AppSettings : INotifyPropertyChanged
 
     /// <summary>Where this meeting's record goes, decided by its own filing — so sending a note
     /// to a customer moves the transcript with it, and the one on screen is the one on disk.</summary>
-    public MeetingFolders.Folder? FolderFor(string meetingId)
+    public MeetingFolders.Folder FolderFor(string meetingId)
     {
         // No filing yet is the finished state the indexer reads, and it belongs in the inbox.
         ObsidianFilings.TryGetValue(meetingId, out var filing);

@@ -30,36 +30,27 @@ public static class SpeechModelFiles
         /// </summary>
         public async Task DownloadAsync(IProgress<double>? progress = null, CancellationToken ct = default)
         {
-            // One download of a bundle at a time: the start-up warm-up, onboarding and the models
-            // page may all ask for it, and a second caller then finds the files already there.
-            await _fetch.WaitAsync(ct).ConfigureAwait(false);
-            try
-            {
-                long done = 0;
-                foreach (var f in Files) {
-                    if (File.Exists(PathOf(f.File))) {
-                        continue;
-                    }
-                    // Each file's progress is reported on top of the bytes that earlier files in this
-                    // run actually wrote.
-                    var before = done;
-                    // Files skipped as already present are not counted, so a resumed download starts
-                    // its bar near zero. The estimate is clamped so that ApproximateBytes running low
-                    // cannot push the bar past 100%.
-                    var sub = new Progress<Downloader.Progress>(p =>
-                        progress?.Report(Math.Min(
-                            1.0, (double)(before + p.Received) / Math.Max(1L, ApproximateBytes))));
-                    await Downloader.DownloadAsync(f.Url, PathOf(f.File), sub, ct).ConfigureAwait(false);
-                    // The real size on disk, not the estimate, advances the running total.
-                    done += new FileInfo(PathOf(f.File)).Length;
+            long done = 0;
+            foreach (var f in Files) {
+                if (File.Exists(PathOf(f.File))) {
+                    continue;
                 }
-                // The final report reaches 100% even when ApproximateBytes overestimated the total.
-                progress?.Report(1);
+                // Each file's progress is reported on top of the bytes that earlier files in this
+                // run actually wrote.
+                var before = done;
+                // Files skipped as already present are not counted, so a resumed download starts
+                // its bar near zero. The estimate is clamped so that ApproximateBytes running low
+                // cannot push the bar past 100%.
+                var sub = new Progress<Downloader.Progress>(p =>
+                    progress?.Report(Math.Min(
+                        1.0, (double)(before + p.Received) / Math.Max(1L, ApproximateBytes))));
+                await Downloader.DownloadAsync(f.Url, PathOf(f.File), sub, ct).ConfigureAwait(false);
+                // The real size on disk, not the estimate, advances the running total.
+                done += new FileInfo(PathOf(f.File)).Length;
             }
-            finally { _fetch.Release(); }
+            // The final report reaches 100% even when ApproximateBytes overestimated the total.
+            progress?.Report(1);
         }
-
-        private readonly SemaphoreSlim _fetch = new(1, 1);
     }
 
     private static Uri Hf(string repo, string file) =>

@@ -78,7 +78,12 @@ public sealed class CloudStandIn : IDisposable
             var anthropic = path.EndsWith("/v1/messages");
             if (model?.StartsWith("down") == true) (status, reply) = (503, model + " is down");
             else if (anthropic && context.Request.Headers["x-api-key"] is not { Length: > 0 }) (status, reply) = (401, "no key");
-            else if (transcription) reply = new JsonObject { ["text"] = Heard(Samples(form["file"])), ["language"] = form.GetValueOrDefault("language") ?? "german" }.ToJsonString();
+            else if (transcription)
+            {
+                var heard = new JsonObject { ["text"] = Heard(Samples(form["file"])) };
+                if (form.GetValueOrDefault("language") is { } language) heard["language"] = language;
+                reply = heard.ToJsonString();
+            }
             else reply = anthropic
                 ? new JsonObject { ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = Chat(prompt) }) }.ToJsonString()
                 : new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["content"] = Chat(prompt) } }) }.ToJsonString();

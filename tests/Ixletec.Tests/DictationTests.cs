@@ -13,6 +13,7 @@ public class DictationTests
     {
         using var cloud = new CloudStandIn { Heard = s => $"send the {s.Length / 16} ms clip to stack it" };
         var settings = cloud.Settings();
+        settings.Language = TranscriptionLanguage.German;
         settings.Vocabulary = new Vocabulary { Terms = [new() { Heard = "stack it", Written = "STACKIT" }] };
         var store = new DictationStore();
         var samples = Make.Speech(1, 1.5, 3);
@@ -31,7 +32,7 @@ public class DictationTests
 
         Assert.InRange(speech.Length, 2 * 16000, 2.3 * 16000);
         Assert.Equal($"Send the {speech.Length / 16} ms clip to STACKIT", new DictationStore().Records.Single().Text);
-        // The endpoint reported "german": the polish prompt follows it, and carries the dictionary.
+        // The endpoint reported German, as asked: the polish prompt follows it, and carries the dictionary.
         Assert.Equal(TranscriptionLanguage.German, spoken);
         Assert.Contains("STACKIT", cloud.Requests[1].Prompt);
         Assert.EndsWith("Diktat:\n" + result.Text, cloud.Requests[1].Prompt);
@@ -157,7 +158,7 @@ public class DictationTests
     {
         using var cloud = new CloudStandIn();
         var settings = cloud.Settings();
-        var polisher = new EndpointPolisher(settings.TextEndpoint, CredentialStore.Token(settings.TextEndpoint));
+        var polisher = new EndpointPolisher(settings.Cloud, CredentialStore.Token(settings.Cloud));
         var failed = new List<string>();
         foreach (var check in FormatCheck.Cases)
         {

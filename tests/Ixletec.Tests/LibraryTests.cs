@@ -23,8 +23,14 @@ public class LibraryTests
         Assert.Equal("1 transcript(s) could not be read or exported.", store.LoadError);
         Assert.Equal(["globex"], store.Filtered(" bob  BUDGET ").Select(t => t.Id));
 
+        // A meeting filed under a customer is in that customer's folder until it is moved; names are unique, ignoring case.
+        settings.ObsidianFilings = new() { ["acme"] = new ObsidianFiling { Customer = "acme" } };
+        settings.EditFolders(f => { f.Create("Acme"); Assert.Null(f.Create("ACME")); });
+        Assert.Equal("Acme", settings.FolderFor("acme")?.Name);
         settings.EditFolders(f => f.Move("globex", f.Create("Customers")!.Id));
         Assert.Equal("Customers", new AppSettings(Paths.SettingsFile).FolderFor("globex")?.Name);
+        settings.EditFolders(f => { f.Move("acme", null); Assert.False(f.Rename(f.Ordered.Last().Id, "acme")); });
+        Assert.Null(settings.FolderFor("acme"));
         store.Delete(store.Transcripts[0]);
         Assert.Equal(["acme"], store.Transcripts.Select(t => t.Id));
         Assert.Equal(3, Directory.GetFiles(Paths.Transcripts).Length);

@@ -42,9 +42,10 @@ public class MeetingTests
         Feed(live, AudioTrack.SystemAudio, Make.Speech(4.5, 1.5, 2));
         await live.FinishAsync();
 
+        var vocabulary = new Vocabulary { Terms = [new() { Heard = "the call", Written = "Globex" }] };
         var transcript = new MeetingTimelineReader(live.Database)
-            .Transcript("call", "Weekly", Started, "Ann", TranscriptionLanguage.English);
-        Assert.Equal([("Ann", "I began at 0"), ("Speaker 1", "the call answered at 4")],
+            .Transcript("call", "Weekly", Started, "Ann", TranscriptionLanguage.English, vocabulary: vocabulary);
+        Assert.Equal([("Ann", "I began at 0"), ("Speaker 1", "Globex answered at 4")],
             transcript.Segments.Select(s => (s.Speaker, s.Text)));
         Assert.Equal(MeetingStatus.Complete, live.Database.Status());
         Assert.InRange(transcript.Duration, 5.5, 6.5);
