@@ -78,8 +78,10 @@ public sealed partial class AppSettings : INotifyPropertyChanged
             }
             catch (Exception e)
             {
-                // A hand-edited file mustn't be silently wiped. Starting fresh overwrites it.
+                // A hand-edited file mustn't be silently wiped. Starting fresh in memory only
+                // leaves it on disk untouched.
                 Log.File($"settings unreadable, starting fresh: {e.Message}");
+                _file = null;
             }
         }
 

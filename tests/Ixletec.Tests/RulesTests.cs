@@ -107,5 +107,9 @@ public class RulesTests
         Assert.Equal("sk-1", CredentialStore.Token(new CloudEndpoint(CloudApiFormat.OpenAICompatible, "https://api.openai.com/v1/models", "x")));
         CredentialStore.Set(settings.TextEndpoint.CredentialAccount, "");
         Assert.False(CredentialStore.Has(settings.TextEndpoint.CredentialAccount));
+
+        File.WriteAllText(Paths.SettingsFile, "{ hand-edited");
+        _ = new AppSettings(Paths.SettingsFile);
+        Assert.Equal("{ hand-edited", File.ReadAllText(Paths.SettingsFile));
     }
 }
