@@ -129,10 +129,10 @@ public sealed record CrossTalkFilter(
 	/// </summary>
 	public List<TranscriptSegment> Echoes(List<TranscriptSegment> segments)
 	{
-		// Matches by text, not identity: a microphone segment whose text equals that of any kept
-		// segment is never reported, even if it was itself dropped.
-		var kept = Filter(segments).Select(s => s.Text).ToHashSet();
-		return segments.Where(s => s.Track == AudioTrack.Microphone && !kept.Contains(s.Text)).ToList();
+		// Matches by identity, not text: a dropped microphone segment is reported even when its
+		// text equals that of a kept segment.
+		var kept = Filter(segments).ToHashSet<TranscriptSegment>(ReferenceEqualityComparer.Instance);
+		return segments.Where(s => s.Track == AudioTrack.Microphone && !kept.Contains(s)).ToList();
 	}
 
 	private bool IsEcho(Utterance microphone, Utterance remote)
