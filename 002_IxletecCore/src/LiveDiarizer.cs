@@ -79,12 +79,15 @@ public sealed class LiveDiarizer
             .Select(s => new SpeakerReconciler.Span(
                 s.SpeakerId, s.StartMs, s.EndMs))
             .ToList();
-        // Numbering continues after the highest stored window id, and the next start is that many
-        // strides in, e.g. window 4 last stored and a 10000 ms stride give id 5 starting at 50000
-        // ms.
+        // Numbering continues after the highest stored window id; windows without speech took no
+        // id, so the next start is one stride after the stride boundary holding the earliest span
+        // of that last stored window.
         _windowCounter = recorded.Max(s => s.WindowId) + 1;
-        _nextWindowStartMs = _windowCounter == 0
-            ? 0 : _sliding.StrideMs * _windowCounter;
+        int lastStartMs = recorded
+            .Where(s => s.WindowId == _windowCounter - 1)
+            .Min(s => s.StartMs);
+        _nextWindowStartMs =
+            (lastStartMs / _sliding.StrideMs + 1) * _sliding.StrideMs;
     }
 
     /// <summary>
