@@ -207,18 +207,19 @@ public sealed class MeetingDatabase : IDisposable
             });
         }
 
-        // The ALTER TABLE has no IF NOT EXISTS; it only runs once because version is stored after
-        // both steps and checked above.
+        // The ALTER TABLE has no IF NOT EXISTS; it only runs once because version 2 is stored in
+        // the same transaction and checked above.
         if (version < 2)
         {
             Transaction(() =>
             {
                 foreach (var sql in SchemaV2) Execute(sql);
+                Execute("PRAGMA user_version = 2");
             });
         }
 
-        // Written outside the transactions, once both steps have committed; a crash before this
-        // line reruns the steps on next open.
+        // Written outside the transactions, once both steps have committed; the V2 step has
+        // already stored its version with its own commit.
         Execute($"PRAGMA user_version = {SchemaVersion}");
     }
 
