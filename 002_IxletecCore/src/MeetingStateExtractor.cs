@@ -123,7 +123,7 @@ public sealed class MeetingStateExtractor
         var result = new List<MeetingStateItem>();
         foreach (var node in items.OfType<JsonObject>())
         {
-            var kindRaw = node["kind"]?.GetValue<string>();
+            var kindRaw = node["kind"] is JsonValue kv && kv.TryGetValue<string>(out var kr) ? kr : null;
             // Only the exact lower-first spelling of an enum name is accepted. For example,
             // "ActionItem" or "actionitem" is rejected even though TryParse ignores case.
             if (kindRaw is null || !kindsByName.Any(n => char.ToLowerInvariant(n[0]) + n[1..] == kindRaw)

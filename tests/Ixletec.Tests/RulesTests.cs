@@ -64,6 +64,7 @@ public class RulesTests
             {"items": [{"kind": "decision", "text": "Ship Friday.", "sources": ["a", "zz"]},
                        {"kind": "actionItem", "text": "Send it.", "assignee": "(none)", "sources": ["c"]},
                        {"kind": "Decision", "text": "Wrong case.", "sources": ["a"]},
+                       {"kind": 3, "text": "Not a kind.", "sources": ["a"]},
                        {"kind": "topic", "text": "Made up.", "sources": ["zz"]}]}
             ```
             """, ["a", "c"]);
