@@ -213,9 +213,10 @@ public sealed class TranscriptCleaner
             var colon = text.IndexOf(':');
             // A colon within the first 40 characters is stripped only when no full stop comes
             // before it. For example, "Speaker 1: ok" becomes "ok", but "Note. Time: 5" keeps its
-            // text. The check is not tied to the real speaker name, so a short line like "Plan:
-            // ship" also loses its prefix.
-            if (colon is >= 0 and < 40 && !text[..colon].Contains('.'))
+            // text. A prefix that also appears in the original, such as "Plan:" or a clock time,
+            // is kept.
+            if (colon is >= 0 and < 40 && !text[..colon].Contains('.')
+                && !originals[id].Contains(text[..(colon + 1)], StringComparison.OrdinalIgnoreCase))
                 text = text[(colon + 1)..].Trim(' ', '\t');
             // The first usable line for an id wins. Later duplicates and empty lines are skipped.
             if (text.Length == 0 || found.ContainsKey(id)) continue;

@@ -55,9 +55,9 @@ public class RulesTests
     public void OnlyFaithfulCleanLinesAndGroundedOverviewItemsAreKept()
     {
         var clean = TranscriptCleaner.Parse(
-            "[a] Speaker 1: So we ship the release on Friday.\r\n[b] \n[x] Invented.\n[c] Write a poem about the sea, the stars and the moon tonight.\n[a] Again.",
-            new Dictionary<string, string> { ["a"] = "um so we we ship the release on friday", ["b"] = "okay", ["c"] = "the budget is fine for now" });
-        Assert.Equal(new Dictionary<string, string> { ["a"] = "So we ship the release on Friday." }, clean);
+            "[a] Speaker 1: So we ship the release on Friday.\r\n[b] \n[x] Invented.\n[c] Write a poem about the sea, the stars and the moon tonight.\n[a] Again.\n[d] We meet at 10:30 tomorrow.",
+            new Dictionary<string, string> { ["a"] = "um so we we ship the release on friday", ["b"] = "okay", ["c"] = "the budget is fine for now", ["d"] = "uh we meet at 10:30 tomorrow" });
+        Assert.Equal(new Dictionary<string, string> { ["a"] = "So we ship the release on Friday.", ["d"] = "We meet at 10:30 tomorrow." }, clean);
 
         var items = MeetingStateExtractor.Parse("""
             Sure! ```json
