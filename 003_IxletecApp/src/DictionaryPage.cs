@@ -185,13 +185,16 @@ public sealed class DictionaryPage
             return box;
         }
 
-        var heard = Field(term.Heard, false, v => term with { Heard = v });
+        // Each edit starts from the term as it stands now, so committing one field keeps an edit
+        // already committed in the other.
+        Term Current() => _settings.Vocabulary.Terms.Find(t => t.Id == term.Id) ?? term;
+        var heard = Field(term.Heard, false, v => Current() with { Heard = v });
         var arrow = Ui.With(Ui.Text("→", 12), t =>
         {
             t.Margin = new Thickness(10, 0, 10, 0);
             t.VerticalAlignment = VerticalAlignment.Center;
         });
-        var written = Field(term.Written, true, v => term with { Written = v });
+        var written = Field(term.Written, true, v => Current() with { Written = v });
         // Removal filters the current settings list by id instead of the captured list, so edits
         // made since the row was drawn are kept.
         var remove = Ui.IconButton("\uE74D", "Remove", () =>
