@@ -62,15 +62,30 @@ public sealed class ModelsPage
         // Finish and cancel are remembered beyond any one screen visit (downloads happen off it),
         // so each screen reconciles against whatever actually happened rather than trusting its
         // own handler to still be attached — that handler does not survive navigating away.
-        DownloadsChanged += () => Application.Current.Dispatcher.BeginInvoke(() =>
-        { if (_tab == "speech") Render(); });
-        // The local language model's state moves without anyone pressing anything, so the
-        // text tab has to follow it.
-        LocalLLMRunner.Shared.StateChanged += _ => Application.Current.Dispatcher.BeginInvoke(() =>
-        { if (_tab == "text") Render(); });
+        panel.Loaded += (_, _) =>
+        {
+            DownloadsChanged -= OnDownloadsChanged;
+            DownloadsChanged += OnDownloadsChanged;
+            // The local language model's state moves without anyone pressing anything, so the
+            // text tab has to follow it.
+            LocalLLMRunner.Shared.StateChanged -= OnRunnerStateChanged;
+            LocalLLMRunner.Shared.StateChanged += OnRunnerStateChanged;
+            Render();
+        };
+        panel.Unloaded += (_, _) =>
+        {
+            DownloadsChanged -= OnDownloadsChanged;
+            LocalLLMRunner.Shared.StateChanged -= OnRunnerStateChanged;
+        };
         Render();
         return Ui.Scroll(panel);
     }
+
+    void OnDownloadsChanged() => Application.Current.Dispatcher.BeginInvoke(() =>
+    { if (_tab == "speech") Render(); });
+
+    void OnRunnerStateChanged(LocalLLMRunner.RunnerState _) => Application.Current.Dispatcher.BeginInvoke(() =>
+    { if (_tab == "text") Render(); });
 
     void Render() => _tabContent.Content = _tab switch
     {
