@@ -31,7 +31,7 @@ public sealed partial class LiveMeetingSession : IDisposable
     private readonly string _localUserName;
     private readonly TranscriptionLanguage _language;
     private readonly DateTimeOffset _startedAt;
-    private int _lastStateTurnEndMs;
+    private readonly HashSet<string> _stateTurnIds = new();
 
     private long _newestSamples;
     public bool Polishes => _textModel is not null;
@@ -214,8 +214,8 @@ public sealed partial class LiveMeetingSession : IDisposable
             // Timer ticks are ignored from then on.
             if (_finishing && !finishing || _stateTask is not null || _textModel is null) return;
             // Values are captured under the lock so the background task works from a consistent
-            // starting point, even if a later pass moves _lastStateTurnEndMs.
-            var model = _textModel; var names = Database.Labels(); var since = _lastStateTurnEndMs;
+            // starting point, even if a later pass adds to _stateTurnIds.
+            var model = _textModel; var names = Database.Labels(); var sent = new HashSet<string>(_stateTurnIds);
             string name(string id) => MeetingTimelineReader.DisplayName(id, names, _localUserName, _language, Mode);
             _stateTask = Task.Run(async () =>
             {
@@ -230,9 +230,9 @@ public sealed partial class LiveMeetingSession : IDisposable
                         await CleanAsync(Database, model,
                             Database.TurnsNeedingCleanup().Where(t => !echoes.Contains(t.Id)).ToList(), names, _language, Vocabulary).ConfigureAwait(false);
                     }
-                    // Only turns ending after the previous pass's high-water mark and carrying
-                    // text are sent, so each turn is added to the overview once.
-                    slice = WithoutEchoes(Database.Turns(), Mode, Microphone).Where(t => t.EndMs > since && t.RawText.Length > 0).ToList();
+                    // Only turns carrying text that no earlier pass was offered, whole or before a
+                    // split into pieces ("id~1"), are sent, so each turn reaches the overview once.
+                    slice = WithoutEchoes(Database.Turns(), Mode, Microphone).Where(t => !sent.Contains(t.Id.Split('~')[0]) && t.RawText.Length > 0).ToList();
                     if (slice.Count > 0)
                     {
                         var extractor = new MeetingStateExtractor(model);
@@ -248,9 +248,9 @@ public sealed partial class LiveMeetingSession : IDisposable
                     lock (_gate)
                     {
                         _stateTask = null;
-                        // The mark never moves backwards. A failed pass still advances past the
-                        // slice it tried, so those turns are not resent.
-                        _lastStateTurnEndMs = Math.Max(since, slice.Count == 0 ? since : slice.Max(t => t.EndMs));
+                        // A failed pass still counts the slice it tried, so those turns are not
+                        // resent.
+                        _stateTurnIds.UnionWith(slice.Select(t => t.Id));
                     }
                     Refresh();
                 }
