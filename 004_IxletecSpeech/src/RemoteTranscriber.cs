@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Ixletec.Audio;
@@ -61,7 +62,7 @@ public sealed class RemoteTranscriber
         if (TranscriptionLanguages.WhisperCode(language) is { } code) {
             form.Add(new StringContent(code), "language");
         }
-        form.Add(new StringContent("json"), "response_format");
+        form.Add(new StringContent("verbose_json"), "response_format");
 
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = form };
         // With no token, no Authorization header is sent, so only endpoints that stay on the
@@ -164,9 +165,14 @@ public sealed class RemoteTranscriber
         // "ge" for "german".
         return r.StartsWith("de") || r == "german" || r == "deutsch" ? "de"
             : r.StartsWith("en") || r == "english" ? "en"
-            // Any other ISO code: keep just the root ("nl-NL" → "nl").
-            : r[..Math.Min(2, r.Length)];
+            // A full language name maps to its ISO code; any other ISO code keeps just the root ("nl-NL" → "nl").
+            : LanguageNameToIso(r) ?? r[..Math.Min(2, r.Length)];
     }
+
+    private static string? LanguageNameToIso(string name) =>
+        CultureInfo.GetCultures(CultureTypes.NeutralCultures)
+            .FirstOrDefault(c => c.EnglishName.Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?.TwoLetterISOLanguageName;
 
     /// <summary>
     /// Missing or non-numeric values read as 0 seconds.

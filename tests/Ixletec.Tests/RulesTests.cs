@@ -25,6 +25,7 @@ public class RulesTests
         Assert.Equal(("de", "Hallo", 0.5, 1.25), (timed.Language, timed.Segments.Single().Text, timed.Segments[0].Start, timed.Segments[0].End));
         var flat = RemoteTranscriber.Parse("""{"language": "nl-NL", "text": " Hoi "}""", default);
         Assert.Equal(("nl", "Hoi"), (flat.Language, flat.Text));
+        Assert.Equal("es", RemoteTranscriber.Parse("""{"language": "spanish", "text": "Hola"}""", default).Language);
         Assert.Empty(RemoteTranscriber.Parse("""{"text": "  "}""", default).Segments);
         Assert.Throws<IOException>(() => RemoteTranscriber.Parse("""["text"]""", default));
         Assert.Throws<IOException>(() => RemoteTranscriber.Parse("<html>502</html>", default));
