@@ -41,6 +41,7 @@ public sealed class WhisperEngine : IDisposable
     /// Set without the gate, so Load can see it from any thread once Dispose has begun.
     /// </summary>
     private volatile bool _disposed;
+    private readonly object _loadLock = new();
 
     // CUDA is redistributed as its own NuGet package, so Whisper.net must look
     // there first.
@@ -80,20 +81,25 @@ public sealed class WhisperEngine : IDisposable
         if (!File.Exists(_modelPath)) {
             throw WhisperException.ModelNotFound(_modelPath);
         }
-        try {
-            // Test rigs bisect GPU issues by removing the variable, not by
-            // patching the precompiled library's CPU fallback.
-            var gpu = Environment.GetEnvironmentVariable("IXLETEC_USE_CPU") != "1";
-            _factory = WhisperFactory.FromPath(_modelPath, new WhisperFactoryOptions
-            {
-                UseGpu = gpu,
-                // Halves the attention cost on GPU and trims CPU work too.
-                UseFlashAttention = gpu,
-            });
-            Log.File($"loaded Whisper model {ModelFileName} ({RuntimeOptions.LoadedLibrary?.ToString() ?? "runtime unknown"})");
-        }
-        catch (Exception ex) {
-            throw new WhisperException($"Failed to load Whisper model at {_modelPath}.", ex);
+        lock (_loadLock) {
+            if (_factory is not null) {
+                return;
+            }
+            try {
+                // Test rigs bisect GPU issues by removing the variable, not by
+                // patching the precompiled library's CPU fallback.
+                var gpu = Environment.GetEnvironmentVariable("IXLETEC_USE_CPU") != "1";
+                _factory = WhisperFactory.FromPath(_modelPath, new WhisperFactoryOptions
+                {
+                    UseGpu = gpu,
+                    // Halves the attention cost on GPU and trims CPU work too.
+                    UseFlashAttention = gpu,
+                });
+                Log.File($"loaded Whisper model {ModelFileName} ({RuntimeOptions.LoadedLibrary?.ToString() ?? "runtime unknown"})");
+            }
+            catch (Exception ex) {
+                throw new WhisperException($"Failed to load Whisper model at {_modelPath}.", ex);
+            }
         }
     }
 
@@ -109,8 +115,8 @@ public sealed class WhisperEngine : IDisposable
         TranscriptionLanguage language = default, bool wordTimestamps = false,
         CancellationToken ct = default)
     {
-        // Load runs outside the gate, so two first calls racing at the same moment could both
-        // build a factory.
+        // Load runs outside the gate; it serialises its own first load so only one factory
+        // is built.
         Load();
         if (samples.Length == 0) {
             // Empty audio returns before the gate is taken and never touches the native context.
