@@ -430,7 +430,7 @@ public sealed class NotesPage
         button.MouseEnter += (_, _) => HoverPreview(stored);
         button.MouseLeave += (_, _) => _previewTimer?.Stop();
 
-        // Dragging a meeting onto a folder files it there (1.3). The grab waits for the mouse to move
+        // Dragging a meeting onto a folder files it there. The grab waits for the mouse to move
         // somewhere, so an ordinary click still opens the meeting.
         Point? down = null;
         // Preview events are used, because the button handles the plain mouse events itself for
@@ -506,7 +506,7 @@ public sealed class NotesPage
             _folders.Children.Add(chip);
         }
 
-        // The dropdown: every folder, with a search that keeps this usable once there are many (1.3).
+        // The dropdown: every folder, with a search that keeps this usable once there are many.
         if (_settings.MeetingFolders.Folders.Count > 0)
         {
             // Declared first so the click handler can use the button as the popup's anchor.
@@ -757,7 +757,7 @@ public sealed class NotesPage
             move.Items.Add(Ui.With(new MenuItem { Header = "Remove from Folder" }, m => m.Click += (_, _) => Move(meetingId, null)));
         menu.Items.Add(move);
 
-        // The same output the meeting's own page produces — one builder, one set of formats (1.2).
+        // The same output the meeting's own page produces — one builder, one set of formats.
         var export = new MenuItem { Header = "Export" };
         foreach (var item in DocumentSaver.Items(stored.Title,
             include => MeetingExport.For(stored.Transcript, include))) export.Items.Add(item);

@@ -228,8 +228,7 @@ public sealed partial class AppSettings : INotifyPropertyChanged
     public int DictationRetentionHours { get => GetOr(Keys.DictationRetentionHours, 5); set => SetRaw(Keys.DictationRetentionHours, value); }
 
     /// <summary>Verbatim dictation — the parakeet whisper model returns punctuation and
-    /// capitalisation, the one shipped model that cleaned dictation can lean on
-    /// (DICTATE-002).</summary>
+    /// capitalisation, the one shipped model that cleaned dictation can lean on.</summary>
     public bool VerbatimDictation { get => GetOr(Keys.VerbatimDictation, false); set => SetRaw(Keys.VerbatimDictation, value); }
 
     /// <summary>Offered, but not configured yet (Platform apart from this file) — so this

@@ -72,7 +72,7 @@ public sealed partial class AppSettings
         public const string EndpointModels = "endpointModels";
 
         /// <summary>The saved endpoints, and which one the settings above currently describe.
-        /// Upstream's SPEECH-048/049/051, key for key — one appliance can serve notes, a summary
+        /// Key for key with upstream — one appliance can serve notes, a summary
         /// and a rename in the same session, and only the one you are looking at could hold a
         /// URL and a key before. SettingsModels.swift savedEndpoints/activeEndpoint.</summary>
         public const string SavedEndpoints = "savedEndpoints";
