@@ -154,7 +154,7 @@ internal static class SummaryPromptTexts
     /// no-repeat rule. It puts the decision or finding in the opening sentence and leaves date and
     /// attendees out, because the text says those are recorded elsewhere in the notes.
     /// </summary>
-    public const string L306 =
+    public const string GermanOutcomeFirst =
         "Fasse das folgende Meeting-Transkript als Meeting-Notizen zusammen, die man in einer Minute lesen kann.\n\n" +
         "Beginne ohne Überschrift mit einem Satz, der sagt, was das Meeting entschieden oder festgehalten hat, mit den Namen, Zahlen und Terminen, die es konkret machen. Lass weg, wann es stattfand und wer teilnahm; das steht in den Notizen an anderer Stelle. Nie ein Satz über das Meeting selbst wie \"Im Meeting wurden verschiedene Themen besprochen\".\n\n" +
         "Danach ein Abschnitt pro Thema, das tatsächlich besprochen wurde, in der Reihenfolge, in der es aufkam, und zwar alle. Benenne jede Überschrift in wenigen Worten nach dem, was dort besprochen wurde, nie nach einer Kategorie wie \"Diskussion\" oder \"Wichtige Punkte\" und nie nach einem Thema, das im Transkript nicht vorkommt. Darunter zwei bis fünf kurze Stichpunkte mit dem Konkreten: Fakten, genaue Zahlen und Termine samt ihrem Grund, Namen, was vereinbart wurde, was zu diesem Thema noch offen ist. Ein Detail zu einem Stichpunkt rückst du als Unterpunkt ein (\"  - \"). Ein Stichpunkt ist eine Zeile, kein Absatz.\n\n" +
@@ -165,11 +165,11 @@ internal static class SummaryPromptTexts
         "Verwende Namen so, wie das Transkript sie nennt. Außer unter Entscheidungen, wo jedes Ergebnis noch einmal in einer Zeile steht, wiederholst du keinen Punkt an zwei Stellen. Antworte auf Deutsch. Erfinde nichts, was nicht im Transkript steht. Gib nur die Notizen aus.";
 
     /// <summary>
-    /// English form of L306, with the same order: opening sentence, topics, Next steps, Decisions.
-    /// Each topic has two to five bullets, against one to five in English. Decisions is the one
-    /// place a point may appear twice.
+    /// English form of GermanOutcomeFirst, with the same order: opening sentence, topics, Next
+    /// steps, Decisions. Each topic has two to five bullets, against one to five in English.
+    /// Decisions is the one place a point may appear twice.
     /// </summary>
-    public const string L355 =
+    public const string EnglishOutcomeFirst =
         "Summarise the following meeting transcript as meeting notes someone can read in a minute.\n\n" +
         "Open with one sentence, without a heading, that says what the meeting settled or concluded, with the names, numbers and dates that make it specific. Leave out when it was held and who attended; the notes record that elsewhere. Never a sentence about the meeting itself, like \"The meeting was held to discuss several topics\". The bullets below add to these sentences; they do not repeat them.\n\n" +
         "Then one section per topic the meeting actually covered, in the order it came up, all of them. Name each heading in a few words after what was discussed there, never after a category like \"Discussion\" or \"Key points\", and never a topic this transcript does not contain. Under each, two to five short bullets with the concrete points: facts, exact numbers and dates with the reasons behind them, names, what was agreed, and what is still open about that topic. Indent a detail that belongs to a bullet as a sub-bullet (\"  - \"). A bullet is one line, not a paragraph.\n\n" +
@@ -184,7 +184,7 @@ internal static class SummaryPromptTexts
     /// took something on. FollowTranscriptLanguageTopics names only that single heading, which
     /// matches this shape.
     /// </summary>
-    public const string L401 =
+    public const string EnglishTopics =
         "Summarise the following meeting transcript as meeting notes someone can read in a minute.\n\n" +
         "Open with one or two sentences, without a heading, that carry content: the main things that were said or settled, with the names, numbers and dates that make them specific. Only what this transcript contains. Never a sentence about the meeting itself, like \"The meeting was held to discuss several topics\".\n\n" +
         "Then one section per topic the meeting actually covered, in the order it came up, all of them. Name each heading after its topic — \"## Launch date\", \"## Hiring\" — never after a category like \"Discussion\" or \"Key points\". Under each, two to five short bullets with the concrete points: facts, numbers, names, what was agreed, what is still open about that topic. Indent a detail that belongs to a bullet as a sub-bullet (\"  - \"). A bullet is one line, not a paragraph.\n\n" +
@@ -194,10 +194,10 @@ internal static class SummaryPromptTexts
         "Use people's names as the transcript gives them. Do not repeat a point in two places. Invent nothing that is not in the transcript. Output only the notes.";
 
     /// <summary>
-    /// German form of L401. It also has only "## Nächste Schritte" and no Entscheidungen, and it
-    /// fixes the answer language to German itself.
+    /// German form of EnglishTopics. It also has only "## Nächste Schritte" and no Entscheidungen,
+    /// and it fixes the answer language to German itself.
     /// </summary>
-    public const string L436 =
+    public const string GermanTopics =
         "Fasse das folgende Meeting-Transkript als Meeting-Notizen zusammen, die man in einer Minute lesen kann.\n\n" +
         "Beginne ohne Überschrift mit ein oder zwei Sätzen, die Inhalt tragen: das Wichtigste, was gesagt oder entschieden wurde, mit den Namen, Zahlen und Terminen, die es konkret machen. Nur, was dieses Transkript enthält. Nie ein Satz über das Meeting selbst wie \"Im Meeting wurden verschiedene Themen besprochen\".\n\n" +
         "Danach ein Abschnitt pro Thema, das tatsächlich besprochen wurde, in der Reihenfolge, in der es aufkam, und zwar alle. Benenne jede Überschrift nach ihrem Thema — \"## Launch-Termin\", \"## Einstellungen\" — nie nach einer Kategorie wie \"Diskussion\" oder \"Wichtige Punkte\". Darunter zwei bis fünf kurze Stichpunkte mit dem Konkreten: Fakten, Zahlen, Namen, was vereinbart wurde, was zu diesem Thema noch offen ist. Ein Detail zu einem Stichpunkt rückst du als Unterpunkt ein (\"  - \"). Ein Stichpunkt ist eine Zeile, kein Absatz.\n\n" +
@@ -212,7 +212,7 @@ internal static class SummaryPromptTexts
     /// tells the model to write the heading words alone. FollowTranscriptLanguageLegacy names the
     /// German forms of exactly these three headings.
     /// </summary>
-    public const string L473 =
+    public const string EnglishLegacy =
         "Summarise the following meeting transcript.\n\n" +
         "Start with the substance: what it was about and what was said. Write it as prose where the meeting was a discussion, and as bullets where it worked through a list — whichever matches how it actually went.\n\n" +
         "Then add, but only where the transcript supports it:\n" +
@@ -226,11 +226,11 @@ internal static class SummaryPromptTexts
         "Invent nothing that is not in the transcript. Output only the summary.";
 
     /// <summary>
-    /// German form of L473, with the three headings Entscheidungen, Nächste Schritte and Offene
-    /// Fragen. It gives the reason for leaving a section out: an empty heading reads as a meeting
+    /// German form of EnglishLegacy, with the three headings Entscheidungen, Nächste Schritte and
+    /// Offene Fragen. It gives the reason for leaving a section out: an empty heading reads as a meeting
     /// that decided nothing.
     /// </summary>
-    public const string L501 =
+    public const string GermanLegacy =
         "Fasse das folgende Meeting-Transkript zusammen.\n\n" +
         "Beginne mit dem Inhalt: worum es ging und was gesagt wurde. Schreibe zusammenhängend, wenn diskutiert wurde, und in Stichpunkten, wenn Punkte abgearbeitet wurden — so, wie die Besprechung tatsächlich lief.\n\n" +
         "Ergänze danach, aber nur wenn das Transkript es hergibt:\n" +
@@ -244,14 +244,14 @@ internal static class SummaryPromptTexts
         "Antworte auf Deutsch. Erfinde nichts, was nicht im Transkript steht. Gib nur die Zusammenfassung aus.";
 
     /// <summary>
-    /// Mentions only "## Nächste Schritte", which fits the shape of L401 and L436. Paired with a
-    /// text that also has Decisions, it leaves the translation of that heading unstated.
+    /// Mentions only "## Nächste Schritte", which fits the shape of EnglishTopics and GermanTopics.
+    /// Paired with a text that also has Decisions, it leaves the translation of that heading unstated.
     /// </summary>
     public const string FollowTranscriptLanguageTopics =
         "Write the summary in the language the meeting was held in, and translate the fixed heading into that language too — a German meeting gets \"## Nächste Schritte\". Do not translate what was said.";
     /// <summary>
-    /// Lists the three German headings that L473 and L501 use, "## Entscheidungen", "## Nächste
-    /// Schritte" and "## Offene Fragen". Keep the spelling in step with L501.
+    /// Lists the three German headings that EnglishLegacy and GermanLegacy use, "## Entscheidungen",
+    /// "## Nächste Schritte" and "## Offene Fragen". Keep the spelling in step with GermanLegacy.
     /// </summary>
     public const string FollowTranscriptLanguageLegacy =
         "Write the summary in the language the meeting was held in, and translate the headings into that language too — a German meeting gets \"## Entscheidungen\", \"## Nächste Schritte\" and \"## Offene Fragen\". Do not translate what was said.";
