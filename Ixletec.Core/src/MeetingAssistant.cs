@@ -239,10 +239,9 @@ public sealed class MeetingAssistant
         var pieces = TranscriptChunker.Split(full, limit);
         if (pieces.Count == 1)
         {
-            var answer = MeetingQuestionPrompt.Answer(question, transcript.Title, full, excerpts: false,
+            return await client.CompleteAsync(MeetingQuestionPrompt.Answer(question, transcript.Title, full, excerpts: false,
                 summary: summary, startedAt: transcript.StartedAt, duration: transcript.Duration,
-                participants: transcript.Participants, history: history);
-            return await client.CompleteAsync(answer, ct).ConfigureAwait(false);
+                participants: transcript.Participants, history: history), ct).ConfigureAwait(false);
         }
 
         // A transcript that won't fit is scanned for the pieces that matter, and the answer is

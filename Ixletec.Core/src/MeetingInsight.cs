@@ -51,9 +51,9 @@ public static class MeetingInsight
         // Only in-person meetings are checked; in other modes a single voice is expected.
         if (mode != MeetingMode.InPerson) return false;
         if (elapsed < 180) return false;
-        var remote = turns.Where(t => t.SpeakerId != "PENDING").ToList();
+        var identified = turns.Where(t => t.SpeakerId != "PENDING").ToList();
         // Needs at least 6 identified turns after 180 s so that a short opening does not count as
         // stuck.
-        return remote.Count >= 6 && remote.Select(t => t.SpeakerId).Distinct().Count() <= 1;
+        return identified.Count >= 6 && identified.Select(t => t.SpeakerId).Distinct().Count() <= 1;
     }
 }

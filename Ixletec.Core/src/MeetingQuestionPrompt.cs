@@ -22,7 +22,7 @@ public static class MeetingQuestionPrompt
 	/// Invariant culture keeps day and month names and number formats the same on every machine, so
 	/// a prompt never depends on the user's locale.
 	/// </summary>
-	private static readonly CultureInfo Posix = CultureInfo.InvariantCulture;
+	private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
 	/// <summary>Questions offered when several meetings are being asked about.</summary>
 	public static readonly string[] LibrarySuggestions =
@@ -149,7 +149,7 @@ public static class MeetingQuestionPrompt
 		// The start is shown in the local time of the machine building the prompt, written out as
 		// in "Monday, 22 September 2025, 14:30".
 		if (startedAt is { } started)
-			prompt += $"\nStarted: {started.LocalDateTime.ToString("dddd, d MMMM yyyy, HH:mm", Posix)}";
+			prompt += $"\nStarted: {started.LocalDateTime.ToString("dddd, d MMMM yyyy, HH:mm", Invariant)}";
 		// A zero or negative duration is left out rather than given as "0 s".
 		if (duration is { } seconds && seconds > 0)
 			prompt += $"\nDuration: {Spoken(seconds)}";
@@ -219,7 +219,7 @@ public static class MeetingQuestionPrompt
 		// The date lets the model resolve "last week" or "this week" against the meeting dates in
 		// the overview. It uses local time, so a question asked just after midnight counts from
 		// the new day.
-		prompt += $"\n\nToday is {today.LocalDateTime.ToString("dddd, d MMMM yyyy", Posix)}.";
+		prompt += $"\n\nToday is {today.LocalDateTime.ToString("dddd, d MMMM yyyy", Invariant)}.";
 		// An empty name adds nothing, so the prompt never says the user is "".
 		if (userName.Length > 0) prompt += $" The user is {userName}.";
 		// Both a null and an empty folder leave the prompt exactly as it is for a question across

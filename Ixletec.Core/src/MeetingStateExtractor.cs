@@ -118,7 +118,7 @@ public sealed class MeetingStateExtractor
 
         if (tree?["items"] is not JsonArray items) return [];
 
-        var kindsByName = Enum.GetNames<MeetingStateItem.ItemKind>();
+        var kindNames = Enum.GetNames<MeetingStateItem.ItemKind>();
 
         var result = new List<MeetingStateItem>();
         foreach (var node in items.OfType<JsonObject>())
@@ -126,7 +126,7 @@ public sealed class MeetingStateExtractor
             var kindRaw = node["kind"] is JsonValue kv && kv.TryGetValue<string>(out var kr) ? kr : null;
             // Only the exact lower-first spelling of an enum name is accepted. For example,
             // "ActionItem" or "actionitem" is rejected even though TryParse ignores case.
-            if (kindRaw is null || !kindsByName.Any(n => char.ToLowerInvariant(n[0]) + n[1..] == kindRaw)
+            if (kindRaw is null || !kindNames.Any(n => char.ToLowerInvariant(n[0]) + n[1..] == kindRaw)
                 || !Enum.TryParse<MeetingStateItem.ItemKind>(kindRaw, ignoreCase: true, out var kind))
                 continue;
 

@@ -51,12 +51,12 @@ public static class Paths
     {
         get
         {
-            var nativeModels = Environment.GetEnvironmentVariable("IXLETEC_MODELS_DIR");
+            var configuredModels = Environment.GetEnvironmentVariable("IXLETEC_MODELS_DIR");
             // A configured models directory that does not exist is ignored instead of created, and
             // the private Models folder is used.
-            if (!string.IsNullOrWhiteSpace(nativeModels) && Directory.Exists(nativeModels))
+            if (!string.IsNullOrWhiteSpace(configuredModels) && Directory.Exists(configuredModels))
             {
-                return nativeModels;
+                return configuredModels;
             }
             return Sub("Models");
         }

@@ -42,12 +42,12 @@ public static class SpeakerNamer
 
             // Proposed names are checked against the passage and each speaker's
             // own words before any is kept.
-            var counts = transcript.Segments.GroupBy(s => s.Speaker)
+            var said = transcript.Segments.GroupBy(s => s.Speaker)
                 .ToDictionary(g => g.Key, g => string.Join(" ", g.Select(s => s.Text)));
             // Existing real names are passed so the parser can weigh proposals against names
             // already used.
             var knownSpeakers = speakers.Except(numbered).ToHashSet();
-            var renames = SpeakerNaming.Parse(reply, numbered, passage, knownSpeakers, counts);
+            var renames = SpeakerNaming.Parse(reply, numbered, passage, knownSpeakers, said);
             // Counts occurrences of "name" in the raw reply as a rough count of proposals, only
             // for the log line.
             var given = reply.Split("\"name\"", StringSplitOptions.None).Length - 1;

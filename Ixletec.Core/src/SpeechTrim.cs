@@ -60,11 +60,11 @@ public static class SpeechTrim
             rms[f] = System.MathF.Sqrt(sum / Frame);
         }
 
-        var indexes = new float[n];
-        System.Array.Copy(rms, indexes, n);
-        System.Array.Sort(indexes);
+        var sortedRms = new float[n];
+        System.Array.Copy(rms, sortedRms, n);
+        System.Array.Sort(sortedRms);
         // Tenth-percentile frame as the room floor, as in EmptyDictation.HasQuietSpeech.
-        var floor = indexes[n / 10];
+        var floor = sortedRms[n / 10];
         var threshold = System.Math.Max(floor * AboveFloor, AbsoluteFloor);
 
         var loud = rms.Select(level => level > threshold).ToArray();

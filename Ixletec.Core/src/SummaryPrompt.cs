@@ -449,12 +449,12 @@ public static class SummaryPrompt
     {
         // The tag name follows the language, but only German gets its own spelling. Every other
         // language uses "transcript", and the same name opens and closes the block.
-        var attribute = language == TranscriptionLanguage.German ? "transkript" : "transcript";
+        var tag = language == TranscriptionLanguage.German ? "transkript" : "transcript";
         // The order is instructions, then the safety clause, then the optional dating clause, then
         // the tagged transcript. Putting the transcript last keeps every instruction ahead of the
         // input it governs. Each appended part starts with its own blank line, so the instructions
         // need no trailing break. With no day given, only the dating clause is left out.
         return instructions + SafetyClause(language) + (heldOn is { } day ? DatingClause(day, language) : "") +
-               $"\n\n<{attribute}>\n{transcript}\n</{attribute}>";
+               $"\n\n<{tag}>\n{transcript}\n</{tag}>";
     }
 }
