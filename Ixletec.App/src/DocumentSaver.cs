@@ -309,8 +309,8 @@ public static class DocumentSaver
 
             // Gives an index into the face table in its listed order: 0 regular, 1 bold, 2 italic,
             // 3 bold-italic.
-            int weight = (bold ? 1 : 0) + (italic ? 2 : 0);
-            string face = faces[weight];
+            int faceIndex = (bold ? 1 : 0) + (italic ? 2 : 0);
+            string face = faces[faceIndex];
             bool syntheticBold = false, syntheticItalic = false;
             // When the styled file is missing, the regular face is used and PDFsharp is asked to
             // simulate whichever of bold and italic was asked for.

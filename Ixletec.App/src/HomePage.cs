@@ -537,9 +537,9 @@ public sealed class HomePage
             Text("Time saved", 11.5, muted: true)));
 
         DockPanel label = new();
-        TextBlock chart = Icon("\uE76C", 10, "Muted").With(i => i.Opacity = 0.7);
-        DockPanel.SetDock(chart, Dock.Right);
-        label.Children.Add(chart);
+        TextBlock chevron = Icon("\uE76C", 10, "Muted").With(i => i.Opacity = 0.7);
+        DockPanel.SetDock(chevron, Dock.Right);
+        label.Children.Add(chevron);
         label.Children.Add(Text("This week", 15, FontWeights.SemiBold));
 
         // The chart sits on top and the totals at the bottom, so the card fills the

@@ -96,9 +96,7 @@ public sealed class MainWindow : Window
             (Section.Dictionary, "\uE82D", "Dictionary"),
             (Section.Stats, "", "Statistics")
         };
-        // The third tuple element is only the display title; it is shown as plain text, and its
-        // name does not change that.
-        foreach (var (section, iconText, markdownTitle) in nav)
+        foreach (var (section, iconText, title) in nav)
         {
             // Statistics has an empty glyph, so it gets a drawn bar chart instead; Paint then
             // colours its rectangles' strokes rather than a foreground.
@@ -120,7 +118,7 @@ public sealed class MainWindow : Window
                 DockPanel.SetDock(dot, Dock.Right);
                 content.Children.Add(dot);
             }
-            content.Children.Add(Ui.Row(10, icon, Ui.Text(markdownTitle, 13)));
+            content.Children.Add(Ui.Row(10, icon, Ui.Text(title, 13)));
 
             var button = new RadioButton { Content = content, GroupName = "nav" };
             button.SetResourceReference(StyleProperty, "SidebarItem");

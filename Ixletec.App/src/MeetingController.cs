@@ -361,13 +361,12 @@ public sealed class MeetingController : Observable
         // This must run after the microphone stops, so the canceller's tail is written before the
         // cleaned file is closed.
         FinishCleanedMicrophone();
-        var session = _recordingDirectory!;
-        if (session is { } active)
+        if (_recordingDirectory is { } directory)
         {
             try
             {
                 new RecordingSession { Title = _meetingTitle, StartedAt = _startedAt, RemoteOffset = remoteOffset, LocalOffset = localOffset, Mode = Mode }
-                    .Save(active);
+                    .Save(directory);
             }
             catch (Exception e)
             {

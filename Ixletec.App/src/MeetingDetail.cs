@@ -111,15 +111,15 @@ public sealed class MeetingDetail
 
         // What the live recording saw is known only for the meeting just recorded, and only until
         // the next one starts.
-        var heard = !_meetings.IsBusy && _meetings.LastTranscript?.Id == id;
-        if (heard && _meetings.SeparationLooksStuck)
+        var justRecorded = !_meetings.IsBusy && _meetings.LastTranscript?.Id == id;
+        if (justRecorded && _meetings.SeparationLooksStuck)
             _content.Children.Add(Ui.Card(Ui.Leading(10, Ui.Icon("\uE7BA", 14, "Accent"),
                 Ui.Row(12, Ui.Text("Every voice in the room was heard as one person.", 13.5, wrap: true),
                     Ui.Outline("Who spoke?", WhoSpoke))), 12, "Lavender")
                 .With(c => c.Margin = new Thickness(0, 0, 0, 14)));
 
         // Why the notes are missing or incomplete is known for the meeting just recorded.
-        if (heard && _meetings.SummaryError is { } problem)
+        if (justRecorded && _meetings.SummaryError is { } problem)
             _content.Children.Add(Ui.Notice(problem, true).With(n => n.Margin = new Thickness(0, 0, 0, 14)));
         _content.Children.Add(Ui.SectionLabel("Notes").With(t => t.Margin = new Thickness(0, 0, 0, 10)));
         if (_meetings.PendingSummaryId == id)
@@ -130,8 +130,8 @@ public sealed class MeetingDetail
             _content.Children.Add(MarkdownView.RenderDocument(transcript.Summary, _links.Titles(), _links.Open));
 
         _content.Children.Add(Ui.SectionLabel("Transcript").With(t => t.Margin = new Thickness(0, 28, 0, 0)));
-        var overlapping = heard ? _meetings.OverlappingTurns : [];
-        var talkedOver = heard ? _meetings.LiveTurns.Where(t => overlapping.Contains(t.Id)).Select(t => t.StartMs / 1000.0).ToList() : [];
+        var overlapping = justRecorded ? _meetings.OverlappingTurns : [];
+        var talkedOver = justRecorded ? _meetings.LiveTurns.Where(t => overlapping.Contains(t.Id)).Select(t => t.StartMs / 1000.0).ToList() : [];
         var paragraphs = TranscriptParagraphs.Paragraphs(transcript.Segments);
         for (var i = 0; i < paragraphs.Count; i++)
         {

@@ -83,7 +83,7 @@ public sealed class MeetingWatcher : Observable
                 && _activeSince is { } since && (now - since).TotalSeconds >= SettleDelay;
 
             // Which process holds the microphone, and its window, are looked up off the UI thread.
-            var (using_, candidates) = await Task.Run(() =>
+            var (active, candidates) = await Task.Run(() =>
             {
                 var busy = MicrophoneUsage.AnyOtherInUse();
                 var found = busy && couldPrompt ? MeetingAppFinder.Candidates(false).Where(MeetingAppFinder.IsUsingMicrophone).ToList() : new List<MeetingWindow>();
@@ -91,7 +91,6 @@ public sealed class MeetingWatcher : Observable
             });
 
             now = DateTimeOffset.Now;
-            var active = using_;
             // The start of activity is kept while busy and reset on quiet; the start of quiet
             // works the other way round.
             _activeSince = active ? _activeSince ?? now : null;

@@ -327,11 +327,11 @@ public sealed class NotesPage
         // folder", then a folder, then no meetings at all.
         if (shown.Count == 0)
         {
-            var query = _search.Text.Length > 0 ? "No meeting mentions that."
+            var emptyMessage = _search.Text.Length > 0 ? "No meeting mentions that."
                       : _unfiled ? "Every meeting is in a folder. New meetings show up here until they are filed."
                       : _folder is not null ? "No meetings in this folder yet. Drag a meeting onto the folder, or file its notes in Obsidian under a customer of the same name."
                       : "No meetings yet. Record one, and its transcript and notes appear here.";
-            _list.Children.Add(Ui.Card(Ui.Text(query, 14, null, true, true), 18));
+            _list.Children.Add(Ui.Card(Ui.Text(emptyMessage, 14, null, true, true), 18));
             // Nothing is listed, so the preview is cleared and its column is hidden.
             ShowPreview(null);
             return;
@@ -375,9 +375,9 @@ public sealed class NotesPage
 
         // The folder name is shown only in the unfiltered view; inside a folder or "No folder" it
         // would say nothing new.
-        var folderName = _folder is null && !_unfiled ? _settings.FolderFor(stored.Id) : null;
+        var folder = _folder is null && !_unfiled ? _settings.FolderFor(stored.Id) : null;
         var meta = new List<string>();
-        if (folderName is not null) meta.Add(folderName.Name);
+        if (folder is not null) meta.Add(folder.Name);
         meta.Add(stored.Date.LocalDateTime.ToString("t"));
         if (people.Count > 1) meta.Add($"{people.Count} speakers");
         var seconds = stored.Transcript.Duration;

@@ -293,10 +293,9 @@ public sealed class SettingsWindow : Window
 
         TextBlock? status = null;
 
-        // This local Refresh hides the window's Refresh. Inside this method the name means only
-        // the status update. It is posted to the window's dispatcher, so the text is set on the UI
+        // The status update is posted to the window's dispatcher, so the text is set on the UI
         // thread whichever thread raises StatusChanged.
-        void Refresh()
+        void ReportStatus()
         {
             Dispatcher.BeginInvoke(() => status!.Text = Updates.Status);
         }
@@ -311,10 +310,10 @@ public sealed class SettingsWindow : Window
             // The handler is removed before it is added, so a row loaded more than once holds one
             // subscription, not several. The text is read again because the status may have
             // changed while the row was unloaded.
-            status.Loaded += (_, _) => { Updates.StatusChanged -= Refresh; Updates.StatusChanged += Refresh; status.Text = Updates.Status; };
+            status.Loaded += (_, _) => { Updates.StatusChanged -= ReportStatus; Updates.StatusChanged += ReportStatus; status.Text = Updates.Status; };
             // Unsubscribing on unload keeps the static event from holding on to a page that has
             // been replaced.
-            status.Unloaded += (_, _) => Updates.StatusChanged -= Refresh;
+            status.Unloaded += (_, _) => Updates.StatusChanged -= ReportStatus;
         }
         return row;
     }

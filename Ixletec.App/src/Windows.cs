@@ -107,20 +107,20 @@ public sealed class WhoSpokeWindow : Window
 
         // Voices merged into another are recorded first and then skipped when names are read, so a
         // merge wins over a name typed for the same voice.
-        var named = new HashSet<string>();
+        var merged = new HashSet<string>();
         foreach (var (speaker, control) in _same)
             if (control.SelectedItem is ComboBoxItem { Tag: string other } && other.Length > 0)
             {
                 Changes.Add((speaker, other));
-                named.Add(speaker);
+                merged.Add(speaker);
             }
         foreach (var (speaker, _) in _names)
-            if (!named.Contains(speaker) && Final(speaker) != speaker)
+            if (!merged.Contains(speaker) && Final(speaker) != speaker)
                 Changes.Add((speaker, Final(speaker)));
         // A merged voice is pointed at the name its target is being renamed to, so merging A into
         // B while B is renamed Ana gives A to Ana and B to Ana.
         for (var i = 0; i < Changes.Count; i++)
-            if (named.Contains(Changes[i].From) && Final(Changes[i].To) != Changes[i].To)
+            if (merged.Contains(Changes[i].From) && Final(Changes[i].To) != Changes[i].To)
                 Changes[i] = (Changes[i].From, Final(Changes[i].To));
         DialogResult = true;
     }
