@@ -168,17 +168,17 @@ public sealed class EchoCanceller
                return (cleaned, canceller.ErleDb, before);
 
           var suppressor = new ResidualEchoSuppressor();
-          var prefixed = new List<float>(suppressor.Process(cleaned, canceller.LastEstimate));
+          var suppressed = new List<float>(suppressor.Process(cleaned, canceller.LastEstimate));
 
           // One frame of zeros flushes what the suppressor still holds back.
           var flush = new float[ResidualEchoSuppressor.Frame];
           // The suppressor emits only whole hops and lags behind its input, so zeros push the last
           // samples out.
-          prefixed.AddRange(suppressor.Process(flush, flush));
+          suppressed.AddRange(suppressor.Process(flush, flush));
 
           // The flush can produce a few samples past the end; these are cut so the result matches
           // the microphone's length.
-          var result = prefixed.Take(microphone.Length).ToArray();
+          var result = suppressed.Take(microphone.Length).ToArray();
 
           // Measured on the final audio, after suppression.
           return (result, MeasureErle(microphone, aligned, result), before);

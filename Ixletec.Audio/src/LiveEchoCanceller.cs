@@ -281,12 +281,12 @@ public sealed class LiveEchoCanceller
 
             // Warm the new filter on the probe itself, with the reference shifted by the delay
             // less the margin.
-            var reference = Math.Max(0, lag.Value - MarginSamples);
+            var shift = Math.Max(0, lag.Value - MarginSamples);
             var canceller = new EchoCanceller();
             var shifted = new float[near.Length];
             for (var i = 0; i < near.Length; i++)
             {
-                var k = i - reference;
+                var k = i - shift;
                 shifted[i] = k >= 0 && k < estimationFar.Length ? estimationFar[k] : 0f;
             }
             // Warms up on the probe, then clears the statistics so ErleDb reflects only live
@@ -302,7 +302,7 @@ public sealed class LiveEchoCanceller
                 _suppressor = new ResidualEchoSuppressor();
                 // The 512 samples of leading silence offset the suppressor's output lag.
                 _outputQueue.Clear(); _outputQueue.AddRange(new float[512]);
-                _delay = reference + offset; _aligning = false;
+                _delay = shift + offset; _aligning = false;
                 _probeReference.Clear(); _probeMicrophone.Clear();
             }
         });

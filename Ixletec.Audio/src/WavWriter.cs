@@ -98,8 +98,7 @@ public static class WavFile
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
         var header = new byte[44];
-        var read = stream.Read(header, 0, 44);
-        if (read < 44) return [];
+        if (stream.Read(header, 0, 44) < 44) return [];
         var rate = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(24));
         if (rate <= 0) rate = 16_000;
         var availableSamples = (stream.Length - 44) / 2;
@@ -115,9 +114,9 @@ public static class WavFile
         {
             // Read may return fewer bytes than asked, so it loops until full or the end of the
             // file.
-            var count2 = stream.Read(bytes, got, bytes.Length - got);
-            if (count2 == 0) break;
-            got += count2;
+            var read = stream.Read(bytes, got, bytes.Length - got);
+            if (read == 0) break;
+            got += read;
         }
         var result = new float[got / 2];
         for (var index = 0; index < result.Length; index++) result[index] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(index * 2)) / 32768f;

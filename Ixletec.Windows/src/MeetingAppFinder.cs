@@ -59,24 +59,24 @@ public static class MeetingAppFinder
         var running = new List<Application>();
         // An application is made of many processes; what is offered is the application as a
         // whole — its root process, with the windows of its whole tree.
-        foreach (var group in titles.Keys.Select(pid => ProcessTree.Root(pid, snapshot)).Distinct())
+        foreach (var rootPid in titles.Keys.Select(pid => ProcessTree.Root(pid, snapshot)).Distinct())
         {
             // A root found from the window map may have exited before the snapshot was taken, so
             // it is skipped rather than looked up again.
-            var root = snapshot.FirstOrDefault(e => e.Pid == group);
+            var root = snapshot.FirstOrDefault(e => e.Pid == rootPid);
             if (root is null)
                 continue;
             var exe = root.Executable;
             if (!MeetingExecutables.ContainsKey(exe) && !IsBrowser(exe))
                 continue;
-            var tree = ProcessTree.Descendants(group, snapshot);
+            var tree = ProcessTree.Descendants(rootPid, snapshot);
             // A process in the tree with no visible titled window adds nothing, so an application
             // can be offered with an empty window list.
             var windows = tree.SelectMany(p => titles.GetValueOrDefault(p) ?? []).ToList();
             // When the full path cannot be read, the bare executable name stands in, and both
             // NameOf and the microphone check then work from that.
-            var path = Native.ProcessPath(group) ?? exe;
-            running.Add(new Application(exe, NameOf(path, exe), (int)group, path, windows,
+            var path = Native.ProcessPath(rootPid) ?? exe;
+            running.Add(new Application(exe, NameOf(path, exe), (int)rootPid, path, windows,
                 tree.Overlaps(playing)));
         }
         return Rank(running, playingOnly);

@@ -54,18 +54,18 @@ public static class MicrophoneUsage
                 if (capabilities is not null)
                     foreach (var name in capabilities.GetSubKeyNames())
                     {
-                        using var id = capabilities.OpenSubKey(name);
+                        using var entry = capabilities.OpenSubKey(name);
                         // Registry key names cannot contain backslashes, so the path is stored
                         // with '#' and turned back here.
-                        if (InUse(id)) inUse.Add(name.Replace('#', '\\'));
+                        if (InUse(entry)) inUse.Add(name.Replace('#', '\\'));
                     }
             }
 
             // Packaged programs: one key per app.
             foreach (var name in root.GetSubKeyNames().Where(n => n != "NonPackaged"))
             {
-                using var id = root.OpenSubKey(name);
-                if (InUse(id)) inUse.Add(name);
+                using var entry = root.OpenSubKey(name);
+                if (InUse(entry)) inUse.Add(name);
             }
         }
         catch (Exception)
