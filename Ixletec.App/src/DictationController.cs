@@ -904,7 +904,7 @@ public sealed class DictationController : Observable
         // but it is not "vouched for", and nothing may send the user's speech to it.
         return PolishRouter.Resolve(_settings.PolishBackend, endpoint.Problem is null)
             != PolishBackendKind.Endpoint
-            ? (IPolisher)new PassthroughPolisher()
+            ? new PassthroughPolisher()
             : new EndpointPolisher(endpoint, CredentialStore.Token(endpoint));
     }
 

@@ -21,10 +21,10 @@ namespace Ixletec.App;
 public static class Motion
 {
 	/// <summary>A state change: fast enough to feel answered, not watched.</summary>
-	public static readonly Duration State = (Duration)TimeSpan.FromMilliseconds(260);
+	public static readonly Duration State = TimeSpan.FromMilliseconds(260);
 
 	/// <summary>Arriving content: has to read before there is something to read.</summary>
-	public static readonly Duration Reveal = (Duration)TimeSpan.FromMilliseconds(360);
+	public static readonly Duration Reveal = TimeSpan.FromMilliseconds(360);
 
 	/// <summary>Out quickly against a shape that has already started to move.</summary>
 	private static readonly IEasingFunction Smooth = new CubicEase { EasingMode = EasingMode.EaseOut };
@@ -35,7 +35,7 @@ public static class Motion
 	{
 		// Half the period each way with AutoReverse, so one full dim-and-back takes the given
 		// seconds; 2 seconds means 1 second down to the lowest opacity and 1 second back up.
-		DoubleAnimation fade = new(1, lowest, (Duration)TimeSpan.FromSeconds(seconds / 2))
+		DoubleAnimation fade = new(1, lowest, TimeSpan.FromSeconds(seconds / 2))
 		{
 			AutoReverse = true,
 			RepeatBehavior = RepeatBehavior.Forever,

@@ -54,7 +54,7 @@ public sealed class VoiceActivityDetector : Ixletec.Core.IVoiceActivityDetector
         _pending.AddRange(samples);
         var segments = new List<AudioSegmentRecord>();
         // Truncated to whole ms, so a rate that does not divide evenly drifts the timeline.
-        var frameMs = (int)((double)FrameSamples / _sampleRate * 1000d);
+        var frameMs = (int)(FrameSamples / _sampleRate * 1000d);
         var consumed = 0;
         while (_pending.Count - consumed >= FrameSamples)
         {

@@ -238,7 +238,7 @@ public sealed class MeetingDatabase : IDisposable
         {
             // DBNull.Value for "missing": Microsoft.Data.Sqlite does not
             // accept a .NET null as a parameter value.
-            cmd.Parameters.AddWithValue($"@p{i + 1}", (object?)bindings[i] ?? DBNull.Value);
+            cmd.Parameters.AddWithValue($"@p{i + 1}", bindings[i] ?? DBNull.Value);
         }
         // Rebind '?' to @pN; the set order is the one the caller used.
         if (bindings.Length > 0)

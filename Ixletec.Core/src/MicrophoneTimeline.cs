@@ -89,7 +89,7 @@ public sealed class MicrophoneTimeline
 				var overlapFrom = Math.Max(fromMs, from - DictationSlackMs);
 				// An open dictation runs to the end of int range; computed in long so adding the
 				// slack cannot overflow.
-				var overlapUntil = Math.Min((long)toMs, (until ?? int.MaxValue - DictationSlackMs) + (long)DictationSlackMs);
+				var overlapUntil = Math.Min(toMs, (until ?? int.MaxValue - DictationSlackMs) + (long)DictationSlackMs);
 				if (overlapUntil > overlapFrom) covered += overlapUntil - overlapFrom;
 			}
 			// Overlapping dictations are each counted, so covered can exceed the stretch length.
