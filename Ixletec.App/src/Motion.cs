@@ -114,8 +114,8 @@ public static class Motion
 	{
 		// A fixed red rather than a resource, so the recording dot looks the same under every
 		// theme.
-		Ellipse dot = new() { Width = 9, Height = 9, Fill = new SolidColorBrush(Color.FromRgb(0xFF, 0x3B, 0x30)), VerticalAlignment = VerticalAlignment.Center };
-		return dot.Pulse(seconds: 2, lowest: 0.35);
+		return new Ellipse { Width = 9, Height = 9, Fill = new SolidColorBrush(Color.FromRgb(0xFF, 0x3B, 0x30)), VerticalAlignment = VerticalAlignment.Center }
+			.Pulse(seconds: 2, lowest: 0.35);
 	}
 
 	/// <summary>The reading line before anyone has read anything: still listening, waiting for a word.</summary>

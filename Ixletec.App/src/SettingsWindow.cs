@@ -180,7 +180,7 @@ public sealed class SettingsWindow : Window
         _current = key;
         // Every call builds a new page, so each page reads the current settings and device state
         // when it is shown.
-        UIElement page = key switch
+        _content.Content = key switch
         {
             "dictation" => Dictation(),
             "meetings" => Meetings(),
@@ -190,7 +190,6 @@ public sealed class SettingsWindow : Window
             "help" => Help(),
             _ => General()
         };
-        _content.Content = page;
     }
 
     private void Refresh()

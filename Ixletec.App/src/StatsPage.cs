@@ -89,10 +89,9 @@ public sealed class StatsPage
     Border DictationCard()
     {
         var stats = DictationController.Shared.Store.Stats;
-        var since = Since;
         // The totals and the app rows below come from this one list, so they always agree with
         // each other.
-        var rows = stats.UsageByApp(since);
+        var rows = stats.UsageByApp(Since);
 
         var card = new StackPanel();
         card.Children.Add(SectionTitle("\uE720", "Dictation"));

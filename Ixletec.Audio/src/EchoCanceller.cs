@@ -134,8 +134,7 @@ public sealed class EchoCanceller
      /// <summary>Estimates the delay, warms the filter up on the first 20 s of the capture, then cancels across all of it.</summary>
      public static (float[] Cleaned, double Erle, int Delay)? Cancel(float[] microphone, float[] reference)
      {
-          var estimate = EstimateDelay(microphone, reference);
-          if (estimate is not { } delay)
+          if (EstimateDelay(microphone, reference) is not { } delay)
                return null;
 
           // Start the reference 16 ms early, so the filter also covers an echo that arrives

@@ -96,8 +96,7 @@ public sealed class LiveEchoCanceller
         {
             lock (_gate)
             {
-                var delay = _delay;
-                return delay is null ? null : delay.Value + MarginSamples;
+                return _delay + MarginSamples;
             }
         }
     }

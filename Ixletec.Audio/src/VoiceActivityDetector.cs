@@ -69,8 +69,7 @@ public sealed class VoiceActivityDetector : Ixletec.Core.IVoiceActivityDetector
             // Keeps the floor above a quarter of the absolute floor so very quiet silence cannot
             // drive the threshold toward zero.
             _noiseFloor = Math.Max(_noiseFloor, AbsoluteFloor * 0.25f);
-            var threshold = Threshold;
-            var frameIsSpeech = rms > threshold;
+            var frameIsSpeech = rms > Threshold;
             if (frameIsSpeech)
             {
                 if (!_inSpeech)

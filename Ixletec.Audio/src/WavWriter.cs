@@ -144,9 +144,8 @@ public static class WavFile
     {
         try
         {
-            var info = new FileInfo(path);
             // Assumes a 44-byte header and 16 kHz, whatever rate the header states.
-            return Math.Max(0, info.Length - 44) / 2d / 16_000d;
+            return Math.Max(0, new FileInfo(path).Length - 44) / 2d / 16_000d;
         }
         catch (IOException) { return 0; }
     }

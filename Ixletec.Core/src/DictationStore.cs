@@ -167,10 +167,9 @@ public sealed class DictationStats
     /// </summary>
     public void Trim(int days = 400, DateTimeOffset? now = null)
     {
-        var start = now ?? DateTimeOffset.Now;
         // With the default 400 days, a bucket dated exactly 400 local days before today is kept
         // and anything earlier is removed.
-        var cutoff = StartOfDay(start).AddDays(-days);
+        var cutoff = StartOfDay(now ?? DateTimeOffset.Now).AddDays(-days);
         Entries.RemoveAll(e => e.Day < cutoff);
     }
 }

@@ -254,8 +254,7 @@ public sealed class TranscriptCleaner
         // The ratio is taken over the cleaned line's distinct words, not the original's, so heavy
         // trimming still passes. For example, 3 of 8 cleaned words taken from the source gives
         // 0.375, which is kept.
-        var kept_fraction = (double)kept.Count(source.Contains) / kept.Count;
-        return kept_fraction >= 0.3;
+        return (double)kept.Count(source.Contains) / kept.Count >= 0.3;
     }
 
     /// Whether the pattern matches the cleaned line but not the original.

@@ -52,8 +52,7 @@ public sealed class RemoteTranscriber
         using var form = new MultipartFormDataContent($"ixletec-{Guid.NewGuid()}");
         // The audio is sent as a 16 kHz WAV, so samples at any other rate would be read at the
         // wrong speed by the endpoint.
-        var wav = WavFile.Encode(samples, 16000);
-        var file = new ByteArrayContent(wav);
+        var file = new ByteArrayContent(WavFile.Encode(samples, 16000));
         file.Headers.ContentType = new("audio/wav");
         form.Add(file, "file", "audio.wav");
         form.Add(new StringContent(_endpoint.Model), "model");
