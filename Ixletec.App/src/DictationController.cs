@@ -587,9 +587,9 @@ public sealed class DictationController : Observable
 
         // At 16 kHz, 0.35 s is 5600 samples; fewer ends silently, before the stop sound, so a
         // stray tap makes no noise.
-        if (samples.Length / 16000d < MinimumUtterance)
+        if (samples.Length / MicRecorder.SampleRate < MinimumUtterance)
         {
-            Log.File($"dictation too short: {samples.Length / 16000d:0.00}s heard, key held {watch.TotalMs / 1000:0.00}s");
+            Log.File($"dictation too short: {samples.Length / MicRecorder.SampleRate:0.00}s heard, key held {watch.TotalMs / 1000:0.00}s");
             State = new DictationState.Idle();
             return;
         }
@@ -659,11 +659,11 @@ public sealed class DictationController : Observable
         // is the bug where a stretch of quiet produced a fragment of something
         // the user never said. Too short, too quiet, or without a speech-shaped
         // peak: not paste, and nothing goes to the model.
-        if (EmptyDictation.IsSilent(samples, 16000d))
+        if (EmptyDictation.IsSilent(samples, MicRecorder.SampleRate))
         {
             var (peak, rms) = EmptyDictation.Levels(samples);
             Log.File($"dictation discarded: no speech (peak {peak:0.00000}, rms {rms:0.00000}, "
-                   + $"{samples.Length / 16000d:0.0}s)");
+                   + $"{samples.Length / MicRecorder.SampleRate:0.0}s)");
             State = new DictationState.Idle();
             return;
         }
@@ -671,9 +671,9 @@ public sealed class DictationController : Observable
         // Leading and trailing silence is what the model spends its time on -
         // Parakeet's cost is proportional to the samples it is given - and what
         // it most readily turns into nothing in particular.
-        var speech = SpeechTrim.Trimmed(samples, 16000d);
+        var speech = SpeechTrim.Trimmed(samples, MicRecorder.SampleRate);
         if (speech.Length < samples.Length)
-            Log.File($"dictation trimmed from {samples.Length / 16000d:0.0}s to {speech.Length / 16000d:0.0}s of speech");
+            Log.File($"dictation trimmed from {samples.Length / MicRecorder.SampleRate:0.0}s to {speech.Length / MicRecorder.SampleRate:0.0}s of speech");
 
         try
         {
@@ -695,7 +695,7 @@ public sealed class DictationController : Observable
                 KeepForDiagnosis(speech, raw.Length == 0 ? "no-words" : "filtered");
 
                 Log.File(raw.Length == 0
-                    ? $"dictation discarded: the model heard no words in {speech.Length / 16000d:0.0}s"
+                    ? $"dictation discarded: the model heard no words in {speech.Length / MicRecorder.SampleRate:0.0}s"
                     : "dictation discarded as empty: " + raw[..Math.Min(60, raw.Length)]);
                 State = new DictationState.Idle();
                 return;
@@ -869,7 +869,7 @@ public sealed class DictationController : Observable
 
             // One segment spanning the clip, so the result reflects the actual
             // length of what was transcribed rather than some fixed figure.
-            var spanSeconds = samples.Length / 16000d;
+            var spanSeconds = samples.Length / MicRecorder.SampleRate;
 
             // An empty Parakeet result yields no segments, so the caller sees empty text and
             // discards it.

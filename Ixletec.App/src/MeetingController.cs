@@ -671,7 +671,7 @@ public sealed class MeetingController : Observable
         var vocabulary = settings.Vocabulary;
         // A model kept on this machine gets at most 8000 characters of transcript. An endpoint
         // that sends data elsewhere gets all of it.
-        var characters = endpoint.SendsDataOffMachine ? null : (int?)8000;
+        var characters = endpoint.SendsDataOffMachine ? null : (int?)MeetingTitleRules.LocalLimit;
         var prompt = MeetingTitleRules.Instructions(language, vocabulary) + "\n\n"
                    + MeetingTitleRules.Material(transcript.Summary, text, language, characters);
         // Bounded to a minute.
@@ -804,7 +804,7 @@ public sealed class MeetingController : Observable
 
         // The tracks are 16 kHz, and each starts at its own offset, so the meeting lasts until the
         // later one ends. For example, 320000 samples at offset 1.5 give 21.5 s.
-        var duration = Math.Max(remoteAudio.Length / 16000.0 + remoteOffset, localAudio.Length / 16000.0 + localOffset);
+        var duration = Math.Max(remoteAudio.Length / MicRecorder.SampleRate + remoteOffset, localAudio.Length / MicRecorder.SampleRate + localOffset);
         State = new MeetingState.Processing("Transcribing " + Format.Duration(duration) + "…");
 
         try
@@ -845,8 +845,8 @@ public sealed class MeetingController : Observable
 
         // Whisper invents speech from silence. Such segments are taken out before anyone can be identified, each
         // track against its own audio.
-        var remoteSegments = EmptyDictation.SpeechOnly(remote.Segments, remoteAudio, remoteOffset, 16000);
-        var localSegments = EmptyDictation.SpeechOnly(local.Segments, localAudio, localOffset, 16000);
+        var remoteSegments = EmptyDictation.SpeechOnly(remote.Segments, remoteAudio, remoteOffset, MicRecorder.SampleRate);
+        var localSegments = EmptyDictation.SpeechOnly(local.Segments, localAudio, localOffset, MicRecorder.SampleRate);
         // The remote track's language is preferred unless nothing was kept from it. The setting is
         // the last resort.
         var language = TranscriptionLanguages.FromDetected(remoteSegments.Count == 0 ? local.Language : remote.Language) ?? _settings.Language;
@@ -872,7 +872,7 @@ public sealed class MeetingController : Observable
         // With no timeline, as after a crash, every stretch is treated as possibly echoed.
         bool MayEcho(double start, double end) => timeline?.MayEcho(MicMs(start), MicMs(end)) ?? true;
         var candidates = remoteSegments.Concat(ownVoice);
-        var kept = new CrossTalkFilter(0.45, 4, 2).Filter(candidates.ToList(), MayEcho);
+        var kept = new CrossTalkFilter().Filter(candidates.ToList(), MayEcho);
 
         State = new MeetingState.Processing("Separating speakers…");
         var separatedTrack = MeetingModes.DiarizedTrack(Mode);
@@ -889,7 +889,7 @@ public sealed class MeetingController : Observable
 
         var clustering = new SpeakerClustering { LabelPrefix = TranscriptLabels.SpeakerPrefix(language) };
         var labels = await Task.Run(() => clustering.Label(
-            toSeparate.Select(s => (s.Start, s.End)).ToList(), separatedAudio, NeuralSpeakerEmbedder.Shared(), 16000, separatedOffset));
+            toSeparate.Select(s => (s.Start, s.End)).ToList(), separatedAudio, NeuralSpeakerEmbedder.Shared(), MicRecorder.SampleRate, separatedOffset));
         // Labels come back in the same order as toSeparate, so they are paired by position. The
         // start and end times must not repeat within the track, or ToDictionary throws.
         var bySegment = toSeparate.Zip(labels).ToDictionary(p => Key(p.First.Start, p.First.End), p => p.Second);
@@ -1145,9 +1145,9 @@ public sealed class MeetingController : Observable
         // limit of 900 seconds.
         var limit = _settings.MeetingSilenceStopMinutes <= 0 ? (double?)null
             : _settings.MeetingSilenceStopMinutes * 60;
-        // 14400 seconds is a four-hour ceiling on Elapsed, applied whether or not the silence
+        // MaximumLength is a four-hour ceiling on Elapsed, applied whether or not the silence
         // limit is set.
-        var reason = MeetingAutoStop.ReasonFor(Elapsed, silenceSeconds, limit, 14400);
+        var reason = MeetingAutoStop.ReasonFor(Elapsed, silenceSeconds, limit, MeetingAutoStop.MaximumLength);
         if (reason != null)
         {
             Log.File(reason is MeetingAutoStop.Reason.Silence silence
@@ -1158,7 +1158,7 @@ public sealed class MeetingController : Observable
             return;
         }
 
-        var warning = MeetingAutoStop.Warning(Elapsed, silenceSeconds, limit, 14400);
+        var warning = MeetingAutoStop.Warning(Elapsed, silenceSeconds, limit, MeetingAutoStop.MaximumLength);
         // The warning takes CaptureWarning only when that is empty or still holds the previous
         // auto-stop warning, so a capture problem is never overwritten by a countdown.
         if (warning != null && (CaptureWarning == null || CaptureWarning == _autoStopWarning))

@@ -387,9 +387,9 @@ public sealed class LiveTranscriber
         }
         if (settled) return true;
         var correlation = EchoLeftoverGate.Correlation(samples, accompanying);
-        // A missing correlation or r below 0.5 keeps the stretch as speech. Only a clear match
-        // drops it.
-        if (correlation is not { } r || r < 0.5) return false;
+        // A missing correlation or r below FollowingCorrelation keeps the stretch as speech. Only a
+        // clear match drops it.
+        if (correlation is not { } r || r < EchoLeftoverGate.FollowingCorrelation) return false;
         // What the decision is based on goes to the log, so a correlation that reads wrong can
         // be argued from the file.
         if (learn) Log.File($"microphone {fromMs}-{toMs} ms follows the call (r={r:0.00}): echo");

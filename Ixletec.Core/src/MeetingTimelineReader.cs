@@ -119,7 +119,7 @@ public sealed class MeetingTimelineReader(MeetingDatabase database)
         {
             // Cross-talk removal runs before any speaker clean-up, so stray and fragment rules
             // only see turns that survived it.
-            turns = new CrossTalkFilter(0.45, 4.0, 2).Filter(turns, microphone);
+            turns = new CrossTalkFilter().Filter(turns, microphone);
         }
         // Order matters: strays are merged before the lone-voice check counts voices, so a stray
         // no longer blocks a single remaining voice from taking the PENDING turns. Fragments are
