@@ -139,7 +139,7 @@ public sealed class EchoCanceller
 
           // Start the reference 16 ms early, so the filter also covers an echo that arrives
           // slightly before the estimated delay.
-          var before = Math.Max(0, delay - 256);
+          var before = Math.Max(0, delay - LiveEchoCanceller.MarginSamples);
 
           var canceller = new EchoCanceller();
 
@@ -340,7 +340,7 @@ public sealed class EchoCanceller
 
                // Until convergence the filter adapts whenever the reference is active, since it
                // cannot yet tell near-end speech from echo.
-               return !_converged || _errorPower < 0.5f * _microphonePower;
+               return !_converged || _errorPower < NearEndRatio * _microphonePower;
           }
      }
 

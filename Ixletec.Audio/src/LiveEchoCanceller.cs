@@ -193,9 +193,9 @@ public sealed class LiveEchoCanceller
             if (_suppressor is null || !EchoCanceller.SuppressResidual) return carried;
             // One silent block drains what the suppressor still holds; only the first 512 queued
             // samples are returned.
-            var silence = new float[512];
+            var silence = new float[ResidualEchoSuppressor.Frame];
             _outputQueue.AddRange(_suppressor.Process(silence, silence));
-            var tail = _outputQueue.Take(512).ToArray();
+            var tail = _outputQueue.Take(ResidualEchoSuppressor.Frame).ToArray();
             _outputQueue.Clear();
             return carried.Concat(tail).ToArray();
         }
@@ -214,9 +214,9 @@ public sealed class LiveEchoCanceller
             _generation++;
             if (_suppressor is not null && EchoCanceller.SuppressResidual)
             {
-                var silence = new float[512];
+                var silence = new float[ResidualEchoSuppressor.Frame];
                 _outputQueue.AddRange(_suppressor.Process(silence, silence));
-                _carry.AddRange(_outputQueue.Take(512));
+                _carry.AddRange(_outputQueue.Take(ResidualEchoSuppressor.Frame));
             }
             else { _carry.AddRange(_outputQueue); }
             _outputQueue.Clear();
@@ -238,7 +238,7 @@ public sealed class LiveEchoCanceller
     private void Align()
     {
         // The first measurement uses the short quick window; later ones use the re-check window.
-        int window = (int)((_quickTried ? RecheckWindowSeconds : QuickProbeSeconds) * 16_000);
+        int window = (int)((_quickTried ? RecheckWindowSeconds : QuickProbeSeconds) * EchoCanceller.SampleRate);
         bool quick = !_quickTried;
         // Runs only when both probes and the far-end speech count each reach the window: 128000
         // samples for the quick probe, 192000 for later ones.
@@ -300,7 +300,7 @@ public sealed class LiveEchoCanceller
                 if (_finished) return;
                 _suppressor = new ResidualEchoSuppressor();
                 // The 512 samples of leading silence offset the suppressor's output lag.
-                _outputQueue.Clear(); _outputQueue.AddRange(new float[512]);
+                _outputQueue.Clear(); _outputQueue.AddRange(new float[ResidualEchoSuppressor.Frame]);
                 _delay = shift + offset; _aligning = false;
                 _probeReference.Clear(); _probeMicrophone.Clear();
             }
@@ -311,17 +311,16 @@ public sealed class LiveEchoCanceller
     /// speech behind it, re-measure the delay over the last window.</summary>
     private void Remember(float[] microphone, float[] aligned)
     {
-        // Equals RecheckWindowSeconds at 16 kHz; the buffer may grow one extra second before it is
-        // cut back to the window.
-        var window = (int)(12 * 16_000);
+        // The buffer may grow one extra second before it is cut back to the window.
+        var window = (int)(RecheckWindowSeconds * EchoCanceller.SampleRate);
         _recentMicrophone.AddRange(microphone);
         if (_recentMicrophone.Count > window + 16_000)
             _recentMicrophone.RemoveRange(0, _recentMicrophone.Count - window);
         _sinceCheck += microphone.Length;
         foreach (var s in aligned) if (s * s > SpeechFloor) _farEndSinceCheck++;
 
-        if (_aligning || _delay is null || _sinceCheck < (long)(RecheckIntervalSeconds * 16_000) || _recentMicrophone.Count < window) return;
-        if (_farEndSinceCheck < RecheckSpeechSeconds * 16_000)
+        if (_aligning || _delay is null || _sinceCheck < (long)(RecheckIntervalSeconds * EchoCanceller.SampleRate) || _recentMicrophone.Count < window) return;
+        if (_farEndSinceCheck < RecheckSpeechSeconds * EchoCanceller.SampleRate)
         {
             // Too little far-end speech in this window to measure anything.
             _sinceCheck = _farEndSinceCheck = 0L;
@@ -347,7 +346,7 @@ public sealed class LiveEchoCanceller
                 var desired = Math.Max(0, recentLag - MarginSamples);
                 // Small moves are ignored; larger ones shift the filter's response along with
                 // the delay.
-                if (Math.Abs(desired - current) < 48) return;
+                if (Math.Abs(desired - current) < RecheckMinimumMove) return;
                 // The response shifts by the change in delay so the taps already learned stay
                 // aligned with the echo.
                 _canceller?.ShiftResponse((int)(current - desired));
@@ -360,7 +359,7 @@ public sealed class LiveEchoCanceller
     /// <summary>Bound the probe while no delay has been measured.</summary>
     private void CapProbe()
     {
-        var cap = (int)(ProbeCapSeconds * 16_000);
+        var cap = (int)(ProbeCapSeconds * EchoCanceller.SampleRate);
         var overflow = Math.Min(_probeReference.Count, _probeMicrophone.Count) - cap;
         // The probes are trimmed only after they exceed the cap by more than a second, so trimming
         // happens in batches.
@@ -376,7 +375,7 @@ public sealed class LiveEchoCanceller
 
         // Keep the history behind the current position that the filter tap and a re-check
         // window can still reach.
-        var drop = _microphoneSeen - (_delay ?? 24000) - 1792 - (12 * 16_000) - ProbeReserve - _referenceBase;
+        var drop = _microphoneSeen - (_delay ?? 24000) - 1792 - (int)(RecheckWindowSeconds * EchoCanceller.SampleRate) - ProbeReserve - _referenceBase;
         // Drops of one second or less are deferred to avoid frequent RemoveRange calls.
         if (drop <= ProbeReserve || drop >= _reference.Count) return;
         _reference.RemoveRange(0, (int)drop);
